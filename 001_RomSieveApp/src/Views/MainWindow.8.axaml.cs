@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace RomSieve.App.Views
+{
+    public partial class MainWindow : Window
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace RomSieve.Core.Abstractions;
+
+/// <summary>
+/// currentVersion may be null, and the check can be cancelled through the token.
+/// </summary>
+public interface IUpdateCheckService
+{
+    /// <summary>
+    /// Consulta a release mais recente do projeto.
+    /// </summary>
+    Task<UpdateCheckResult> CheckForUpdatesAsync(string? currentVersion = null, CancellationToken cancellationToken = default);
+}
