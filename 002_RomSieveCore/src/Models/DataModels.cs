@@ -167,8 +167,8 @@ public sealed class DatHeader
 /// <summary>
 /// A file in a scanned folder that looked like a DAT but was not accepted.
 /// </summary>
-public sealed class DatFolderException : IOException
+public sealed class DatFolderException(LocalizedMessage reason) : IOException(reason.Text ?? reason.Key)
 {
     /// <summary>Localized parse failure reason when the loader rejected a file.</summary>
-    public LocalizedMessage Reason { get; }
+    public LocalizedMessage Reason { get; } = reason;
 }

@@ -62,6 +62,18 @@ public static partial class TiebreakOrder
         RegionPriorityMode mode = RegionPriorityMode.LanguageFirst) =>
         Normalize(order, Default(convention, mode));
 
+    /// <summary>
+    /// Keeps the order's criteria that the default holds, once each and in the order given, then
+    /// appends the default's missing ones in the default's order.
+    /// </summary>
+    public static IReadOnlyList<TiebreakCriterion> Normalize(
+        IEnumerable<TiebreakCriterion> order, IReadOnlyList<TiebreakCriterion> defaultOrder)
+    {
+        var kept = order.Where(defaultOrder.Contains).Distinct().ToList();
+        kept.AddRange(defaultOrder.Where(c => !kept.Contains(c)));
+        return kept;
+    }
+
     /// <summary>The region mode an order implies: <c>CountryFirst</c> when CountryRank comes before LanguageRank.</summary>
     public static RegionPriorityMode ImpliedRegionMode(IReadOnlyList<TiebreakCriterion> order)
     {

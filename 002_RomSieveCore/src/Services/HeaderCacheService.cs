@@ -291,7 +291,7 @@ public sealed class HeaderCacheService : IHeaderCache
         foreach (var (path, entry) in _verifications.OrderBy(kvp => kvp.Key, StringComparer.Ordinal))
         {
             // Layout is [mtime, size, damaged], each item [memberName, expected, actual, error].
-            // Read accepts null for actual and error.
+            // Read accepts null for error; a null actual reads as empty.
             writer.WriteStartArray(path);
             WriteStamp(writer, entry.Stamp);
             writer.WriteStartArray();
@@ -418,7 +418,7 @@ public sealed class HeaderCacheService : IHeaderCache
                     .Select(m => new DamagedArchiveMember(
                         m[0].GetString() ?? string.Empty,
                         m[1].GetString() ?? string.Empty,
-                        m[2].GetString(),
+                        m[2].GetString() ?? string.Empty,
                         m[3].GetString()))
                     .ToList();
                 _verifications[v.Name] = new VerificationEntry(ReadStamp(arr), damaged);

@@ -34,7 +34,9 @@ public sealed class UpdateCheckService(
             // request; the catch below tells them apart by checking only the caller's token.
             using var timeoutCts = new CancellationTokenSource(_timeout);
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutCts.Token);
-            var url = $"https://api.github.com/repos/{_repositoryOwner}/{_repositoryName}/releases/latest";
+            // Relative to the client's BaseAddress when it has one, so a run can point it at a local server.
+            var url = new Uri(_httpClient.BaseAddress ?? new Uri("https://api.github.com/"),
+                $"repos/{_repositoryOwner}/{_repositoryName}/releases/latest");
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.UserAgent.Add(new ProductInfoHeaderValue("RomSieve", ProductVersion.Current));
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/vnd.github.v3+json"));
