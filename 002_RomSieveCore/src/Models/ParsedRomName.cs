@@ -110,4 +110,7 @@ public sealed class ParsedRomName
 
     /// <summary>MAME manufacturer, taken from the DAT.</summary>
     public string Manufacturer { get; set; } = string.Empty;
+
+    /// <summary>MAME set label from the description ("set 2"), empty when none.</summary>
+    public string SetLabel { get; set; } = string.Empty;
 }
