@@ -103,10 +103,10 @@ public sealed class FiltersViewModel : ViewModelBase
 
         // Notifications fire only when the MAME or software-list flag actually flips, so repeated
         // calls with the same convention are silent.
-        if (_isMameConvention != (convention == NamingConvention.MameRomset)
+        if (_isMameConvention != (convention == NamingConvention.Mame)
             || _isSoftwareListConvention != (convention == NamingConvention.MameSoftwareList))
         {
-            _isMameConvention = convention == NamingConvention.MameRomset;
+            _isMameConvention = convention == NamingConvention.Mame;
             _isSoftwareListConvention = convention == NamingConvention.MameSoftwareList;
             OnPropertyChanged(nameof(AreMameOptionsShown));
             OnPropertyChanged(nameof(IsMultidiskGroupShown));

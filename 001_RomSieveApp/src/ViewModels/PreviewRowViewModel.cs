@@ -25,7 +25,7 @@ public abstract partial class PreviewRowViewModel : ViewModelBase
     /// <summary>
     /// True when <see cref="Change"/> records any difference from the previous run.
     /// </summary>
-    public bool IsChangedSinceLastRun => Change != PreviewRowChange.Unchanged;
+    public bool IsChangedSinceLastRun => Change != PreviewRowChange.None;
 
     /// <summary>
     /// These generated properties raise change notifications only for themselves; any new computed
@@ -64,7 +64,7 @@ public abstract partial class PreviewRowViewModel : ViewModelBase
 
     /// <summary>
     /// How this row differs from the previous scan. Anything other than
-    /// <see cref="PreviewRowChange.Unchanged"/> marks the row as changed.
+    /// <see cref="PreviewRowChange.None"/> marks the row as changed.
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsChangedSinceLastRun))]

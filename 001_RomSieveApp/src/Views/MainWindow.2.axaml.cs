@@ -13,7 +13,7 @@ namespace RomSieve.App.Views;
 
 public partial class MainWindow : Window
 {
-    private class MainWindowContentBuilders
+    private partial class MainWindowContentBuilders
     {
         /// <summary>
         /// Builds the chip for one priority entry. Bindings given only a plain path resolve against
@@ -24,19 +24,19 @@ public partial class MainWindow : Window
             var chip = new Border();
             chip.Classes.Add(PriorityChipClass);
             DragDrop.SetAllowDrop(chip, true);
-            chip.Bind(ToolTip.TipProperty, WindowBinding("Strings.PriorityChipToolTip"));
+            chip.Bind(ToolTip.TipProperty, WindowBinding("UiStrings[priority.chip_tooltip]"));
 
             var menu = new ContextMenu();
             chip.ContextMenu = menu;
             // Moving to the top is possible exactly when moving up is, so both items share
             // CanMoveUp.
-            menu.Items.Add(CreateMenuItem("Strings.MoveToTop", "CanMoveUp", "MoveToTopCommand"));
-            menu.Items.Add(CreateMenuItem("Strings.MoveUp", "CanMoveUp", "MoveUpCommand"));
-            menu.Items.Add(CreateMenuItem("Strings.MoveDown", "CanMoveDown", "MoveDownCommand"));
+            menu.Items.Add(CreateMenuItem("UiStrings[priority.move_to_top]", "CanMoveUp", "MoveToTopCommand"));
+            menu.Items.Add(CreateMenuItem("UiStrings[priority.move_up]", "CanMoveUp", "MoveUpCommand"));
+            menu.Items.Add(CreateMenuItem("UiStrings[priority.move_down]", "CanMoveDown", "MoveDownCommand"));
             menu.Items.Add(new Separator());
 
             var removeItem = new MenuItem();
-            removeItem.Bind(MenuItem.HeaderProperty, WindowBinding("Strings.Remove"));
+            removeItem.Bind(MenuItem.HeaderProperty, WindowBinding("UiStrings[priority.remove]"));
             // Unlike the move items, remove binds no enabled flag.
             removeItem.Bind(MenuItem.CommandProperty, new Binding("RemoveCommand"));
             menu.Items.Add(removeItem);
@@ -53,14 +53,14 @@ public partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             rankText.Classes.Add("chip-rank");
-            rankText.Bind(TextBlock.TextProperty, new Binding("RankText"));
+            rankText.Bind(TextBlock.TextProperty, new Binding("RankIndex"));
             panel.Children.Add(rankText);
 
             var nameRun = new Run();
-            nameRun.Bind(Run.TextProperty, new Binding("Name"));
+            nameRun.Bind(Run.TextProperty, new Binding("Label"));
 
             var hintRun = new Run();
-            hintRun.Bind(Run.TextProperty, new Binding("Hint"));
+            hintRun.Bind(Run.TextProperty, new Binding("Code"));
             // A dynamic resource lets the hint brush follow theme changes while the window is
             // open.
             hintRun.Bind(TextElement.ForegroundProperty, new DynamicResourceExtension("HintForegroundBrush"));
@@ -80,10 +80,10 @@ public partial class MainWindow : Window
                 Content = "×"
             };
             removeButton.Classes.Add("chip-remove");
-            removeButton.Bind(ToolTip.TipProperty, WindowBinding("Strings.RemoveFromPriority"));
+            removeButton.Bind(ToolTip.TipProperty, WindowBinding("UiStrings[priority.remove_from_priority]"));
             // The button shows only the "×" glyph, so it reuses the tooltip text as its accessible
             // name.
-            removeButton.Bind(AutomationProperties.NameProperty, WindowBinding("Strings.RemoveFromPriority"));
+            removeButton.Bind(AutomationProperties.NameProperty, WindowBinding("UiStrings[priority.remove_from_priority]"));
             removeButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
             panel.Children.Add(removeButton);
 

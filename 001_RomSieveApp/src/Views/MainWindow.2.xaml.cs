@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         line.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("LogTextBrush"));
 
         var levelRun = new Run { FontWeight = FontWeight.Bold };
-        levelRun.Bind(Run.TextProperty, new Binding("LevelLabel"));
+        levelRun.Bind(Run.TextProperty, new Binding("LevelTag"));
 
         // The converter is fetched once with FindResource when the line is built, so ThemeResource
         // must already be reachable from this window; a missing resource leaves Converter null.
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         line.Inlines!.Add(levelRun);
 
         var messageRun = new Run();
-        messageRun.Bind(Run.TextProperty, new Binding("Message"));
+        messageRun.Bind(Run.TextProperty, new Binding("SpacedCleanMessage"));
         // The message run binds the same brush as the line, so the message keeps the theme text
         // colour beside the coloured label.
         messageRun.Bind(TextElement.ForegroundProperty, new DynamicResourceExtension("LogTextBrush"));

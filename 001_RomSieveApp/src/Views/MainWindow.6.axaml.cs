@@ -91,20 +91,6 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.LeadingCharacterEllipsis
         });
 
-    public MainWindow()
-    {
-        InitializeComponent();
-        // Set after InitializeComponent, so bindings in the markup resolve against this view
-        // model.
-        DataContext = new MainWindowViewModel();
-    }
-
-    private void DetailsButton_Click(object? sender, RoutedEventArgs e)
-    {
-        var dlg = new DetailsDialog(new FilterSettingsService());
-        dlg.ShowDialog(this);
-    }
-
     private async void AboutButton_Click(object? sender, RoutedEventArgs e)
     {
         var dlg = new AboutWindow();
@@ -120,28 +106,19 @@ public partial class MainWindow : Window
 
         var files = await topLevel.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
         {
-            Title = "Select Dependency XML",
+            Title = ViewModel.Localization.Tr("step1.pick_dat"),
             AllowMultiple = false,
             FileTypeFilter = new List<Avalonia.Platform.Storage.FilePickerFileType>
             {
-                new("XML Files") { Patterns = new[] { "*.xml" } }
+                new("DAT") { Patterns = new[] { "*.dat", "*.xml" } }
             }
         });
 
         // An empty result means the picker was cancelled; with AllowMultiple off, only the first
         // entry is used.
-        if (files.Count > 0 && DataContext is MainWindowViewModel vm)
+        if (files.Count > 0 && DataContext is MainViewModel vm)
         {
             vm.LoadDatFilePath(files[0].Path.LocalPath);
-        }
-    }
-
-    private void FilterBox_KeyUp(object? sender, KeyEventArgs e)
-    {
-        // Only Enter reruns the duplicate filter, so typing alone does not refilter.
-        if (e.Key == Key.Enter && DataContext is MainWindowViewModel vm)
-        {
-            vm.UpdateDuplicateFilter();
         }
     }
 }

@@ -57,14 +57,14 @@ public partial class MainWindow : Window
         };
         nameScope.Register("ForcedBadge", forcedBadge);
         // The forced badge only shows while the bound IsForced value is true.
-        forcedBadge.Bind(Visual.IsVisibleProperty, new Binding("IsForced"));
+        forcedBadge.Bind(Visual.IsVisibleProperty, new Binding("IsForcedWinner"));
         forcedBadge.Bind(Border.BackgroundProperty, new DynamicResourceExtension("ForcedBadgeBackgroundBrush"));
         var forcedText = new TextBlock
         {
             FontSize = 11,
             FontWeight = FontWeight.SemiBold
         };
-        forcedText.Bind(TextBlock.TextProperty, WindowLocalizationBinding("ForcedBadgeText"));
+        forcedText.Bind(TextBlock.TextProperty, WindowLocalizationBinding("preview.forced_badge"));
         forcedText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("ForcedBadgeForegroundBrush"));
         forcedBadge.Child = forcedText;
         panel.Children.Add(forcedBadge);
@@ -79,15 +79,15 @@ public partial class MainWindow : Window
         nameScope.Register("RequiredBadge", requiredBadge);
         // The required badge only shows while IsRequired is true. Its tooltip comes from the
         // window's localization, like its text.
-        requiredBadge.Bind(Visual.IsVisibleProperty, new Binding("IsRequired"));
+        requiredBadge.Bind(Visual.IsVisibleProperty, new Binding("IsRequiredSet"));
         requiredBadge.Bind(Border.BackgroundProperty, new DynamicResourceExtension("RequiredBadgeBackgroundBrush"));
-        requiredBadge.Bind(ToolTip.TipProperty, WindowLocalizationBinding("RequiredBadgeToolTip"));
+        requiredBadge.Bind(ToolTip.TipProperty, WindowLocalizationBinding("preview.required_badge_tooltip"));
         var requiredText = new TextBlock
         {
             FontSize = 11,
             FontWeight = FontWeight.SemiBold
         };
-        requiredText.Bind(TextBlock.TextProperty, WindowLocalizationBinding("RequiredBadgeText"));
+        requiredText.Bind(TextBlock.TextProperty, WindowLocalizationBinding("preview.required_badge"));
         requiredText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("RequiredBadgeForegroundBrush"));
         requiredBadge.Child = requiredText;
         panel.Children.Add(requiredBadge);
@@ -117,7 +117,7 @@ public partial class MainWindow : Window
     /// because the badge DataContext holds Status, IsForced and IsRequired, not the Localization
     /// object. Until the panel is attached to a Window, this binding has no source.
     /// </summary>
-    private static Binding WindowLocalizationBinding(string path) => new Binding("DataContext.Localization." + path)
+    private static Binding WindowLocalizationBinding(string path) => new Binding("DataContext.UiStrings[" + path + "]")
     {
         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
     };

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -31,7 +32,7 @@ public partial class MainWindow : Window
     /// <summary>Delay after the last wheel notch before the grid's tooltips are enabled again.</summary>
     internal static readonly TimeSpan PreviewTooltipResumeDelay = TimeSpan.FromMilliseconds(200);
 
-    /// <summary>Creates the window under the <see cref="ViewModel"/> the <see cref="AppServiceCollectionExtensions.AddApplication"/> registered.</summary>
+    /// <summary>Creates the window under the <see cref="ViewModel"/> the <see cref="AppServiceCollectionExtensions.AddRomSieveApp"/> registered.</summary>
     public MainWindow() : this(viewModel: null)
     { }
 
@@ -63,7 +64,7 @@ public partial class MainWindow : Window
         DataContext = _initialViewModel;
     }
 
-    /// <summary>The current <see cref="MainViewModel"/> (with its dependency injection, if <see cref="AppServiceCollectionExtensions.AddApplication"/> is configured).</summary>
+    /// <summary>The current <see cref="MainViewModel"/> (with its dependency injection, if <see cref="AppServiceCollectionExtensions.AddRomSieveApp"/> is configured).</summary>
     public MainViewModel ViewModel => DataContext as MainViewModel ?? _initialViewModel;
 
     /// <inheritdoc />
@@ -126,7 +127,7 @@ public partial class MainWindow : Window
             app.RequestedThemeVariant = theme switch
             {
                 UiTheme.Dark => Avalonia.Styling.ThemeVariant.Dark,
-                UiTheme.Default => Avalonia.Styling.ThemeVariant.Default,
+                UiTheme.System => Avalonia.Styling.ThemeVariant.Default,
                 _ => Avalonia.Styling.ThemeVariant.Light,
             };
         }
@@ -137,6 +138,11 @@ public partial class MainWindow : Window
     private void WireDoubleClickAndCloseEvents()
     {
         _logViewerList = this.FindControl<ListBox>("LogViewerList");
+        if (_logViewerList is not null)
+        {
+            // The log-line builder is the list's item template.
+            _logViewerList.ItemTemplate = new FuncDataTemplate<LogEntryViewModel>((_, _) => BuildLogLine());
+        }
 
         AddHandler(PointerPressedEvent, OnPriorityChipPointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: false);
         AddHandler(PointerMovedEvent, OnPriorityChipPointerMoved, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: false);

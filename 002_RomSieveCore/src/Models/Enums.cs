@@ -1,6 +1,6 @@
 namespace RomSieve.Core.Models;
 public enum LogLevel { Ok, Skip, Unmatched, Info, Warn, Error, Planned }
-public enum NamingConvention { Auto, Tosec, NoIntro, Redump, Mame, MameSoftwareList }
+public enum NamingConvention { Auto, Tosec, NoIntro, Redump, Mame, MameSoftwareList, Goodtools }
 public enum M3uPlacementMode { Parent, ParentHidden, Subfolder }
 public enum PathOverlap { None, Identical, DestinationContainsSource, DestinationInsideSource }
 public enum RegionPriorityMode { LanguageFirst, CountryFirst }
@@ -8,7 +8,7 @@ public enum RegionPriorityMode { LanguageFirst, CountryFirst }
 /// The first member of each enum has value 0 and is the default for an unset field, so reordering
 /// members changes what an uninitialized setting means.
 /// </summary>
-public enum TiebreakCriterion { None, LanguageRank, CompleteMultidiskSet, AmigaChipset, GoodDump, OriginalRelease, DriverStatus, CountryRank, VideoStandard, PreferredMediaType, MediaFidelity, LanguageCount, RegionAffinity, Version, Revision, Date, Completeness, ParentClone, Name }
+public enum TiebreakCriterion { None, LanguageRank, CompleteMultidiskSet, AmigaChipset, GoodDump, OriginalRelease, DriverStatus, CountryRank, VideoStandard, PreferredMediaType, MediaFidelity, LanguageCount, RegionAffinity, Version, Revision, Date, Completeness, ParentClone, Name, DatFilePath, DrdPath, DatName }
 public enum MediaPreference { None, Floppy, Tape, Cartridge, Cd, Hd }
 public enum VideoPreference { None, Pal, Ntsc }
 public enum TransferMode { Copy, Move, HardLink, SymbolicLink, Zip }

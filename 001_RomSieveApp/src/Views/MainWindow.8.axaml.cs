@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-
-namespace RomSieve.App.Views
-{
-    public partial class MainWindow : Window
-    {
-    }
-}
