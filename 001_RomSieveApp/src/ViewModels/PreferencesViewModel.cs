@@ -19,8 +19,14 @@ public sealed class PreferencesViewModel : ViewModelBase
             (UiTheme.System, "prefs.theme_system"), (UiTheme.Light, "prefs.theme_light"), (UiTheme.Dark, "prefs.theme_dark"));
         // Each language is named in itself, so the list reads the same in every UI language.
         Languages = owner.Localization.Languages
-            .Select(code => new SelectOptionItem<string>(code, CultureInfo.GetCultureInfo(code).NativeName))
+            .Select(code => new SelectOptionItem<string>(code, NativeName(code)))
             .ToList();
+    }
+
+    private static string NativeName(string code)
+    {
+        var name = CultureInfo.GetCultureInfo(code).NativeName;
+        return name.Length == 0 ? code : char.ToUpper(name[0], CultureInfo.GetCultureInfo(code)) + name[1..];
     }
 
     /// <summary>UI text by key.</summary>

@@ -42,6 +42,8 @@ public partial class MainWindow : Window
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
                 AncestorType = typeof(TextBlock),
+                // A Run is no visual: its TextBlock is found up the logical tree.
+                Tree = TreeType.Logical,
             },
         });
         levelRun.Bind(TextElement.ForegroundProperty, levelBrush);
