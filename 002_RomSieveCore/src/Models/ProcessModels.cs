@@ -108,7 +108,11 @@ public sealed record SortExecutionResult(
     DatCatalog? DatCatalog, // Almacena el DAT completo para abrir el visor de Regiones y Wanteds
     string? JournalPath = null, // Ruta a la memoria guardada en la Fase 2
     LocalizedMessage? StopReason = null // Motivo real de la parada (no-DAT o DAT) si el usuario canceló
-);
+)
+{
+    /// <summary>The quarantine folder a purge filled, null when the run purged nothing.</summary>
+    public QuarantineInfo? Quarantine { get; init; }
+}
 
 /// <summary>Resultado del motor de selección puro: candidatos y catálogo filtrado (sin efectos de disco).</summary>
 public sealed record CatalogSelectionResult(
