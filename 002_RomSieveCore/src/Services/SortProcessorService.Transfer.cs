@@ -155,7 +155,10 @@ public sealed partial class SortProcessorService
             keep.UnionWith(u.Items.Where(i => i.TargetPath is not null).Select(i => i.TargetPath!));
             if (u.M3uPath is not null) keep.Add(u.M3uPath);
         }
-        var strays = DestinationFiles(config.DestinationDir).Where(f => !keep.Contains(f)).ToList();
+        // A source folder inside the destination is never purged.
+        var source = Path.GetFullPath(config.SourceDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var strays = DestinationFiles(config.DestinationDir)
+            .Where(f => !keep.Contains(f) && !f.StartsWith(source, StringComparison.OrdinalIgnoreCase)).ToList();
         if (isDryRun)
         {
             foreach (var f in strays) log(LogLevel.Planned, "sort.purge_planned", [("path", f)]);
