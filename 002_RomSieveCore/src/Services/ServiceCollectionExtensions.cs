@@ -25,6 +25,8 @@ public static class RomSieveCoreServiceCollectionExtensions
         services.AddSingleton<IReleaseScoringService, ReleaseScoringService>();
         services.AddSingleton<IRomFilterService, RomFilterService>();
         services.AddSingleton<OneGameOneRomSelector>();
+        services.AddSingleton<IPathOrganizerService, PathOrganizerService>();
+        services.AddSingleton<ISortProcessorService, SortProcessorService>();
         services.AddSingleton<IConfigurationService, ConfigurationService>();
         services.AddSingleton<ILocalizationService>(_ =>
             new LocalizationService(LocalizationService.LocaleOf(CultureInfo.CurrentUICulture)));
