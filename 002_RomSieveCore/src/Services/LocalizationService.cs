@@ -64,9 +64,12 @@ public sealed class LocalizationService : ILocalizationService
     public string Tr(string key, params (string Name, object? Value)[] args)
     {
         var text = Tr(key);
-        // Invariant formatting: the arguments are paths, versions, counts and checksums.
+        // Invariant formatting: the arguments are paths, versions, counts and checksums; a nested
+        // message (an item's reason) is rendered in the current language.
         foreach (var (name, value) in args)
-            text = text.Replace("{" + name + "}", Convert.ToString(value, CultureInfo.InvariantCulture), StringComparison.Ordinal);
+            text = text.Replace("{" + name + "}",
+                value is LocalizedMessage nested ? Format(nested) : Convert.ToString(value, CultureInfo.InvariantCulture),
+                StringComparison.Ordinal);
         return text;
     }
 
