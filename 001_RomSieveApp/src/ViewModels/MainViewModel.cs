@@ -141,7 +141,7 @@ public sealed partial class MainViewModel : ViewModelBase
     public RelatedGroupsViewModel RelatedGroups { get; }
 
     /// <summary>Whether the preview context menu has entries for the selected row.</summary>
-    public bool CanOpenPreviewContextMenu => PreviewTable.SelectedRow is not null;
+    public bool CanOpenPreviewContextMenu => PreviewTable.ContextMenuActions.Count > 0;
 
     /// <summary>Light, dark or the system's; the window applies it.</summary>
     [ObservableProperty]
@@ -194,6 +194,39 @@ public sealed partial class MainViewModel : ViewModelBase
         Updates.RefreshTranslations();
         Filters.RefreshTranslations();
         Navigation.RefreshIndicators();
+    }
+
+    /// <summary>A run's configuration, from a snapshot of <see cref="Settings"/>; empty paths are none.</summary>
+    internal SortConfig BuildSortConfig()
+    {
+        var s = Settings.Clone();
+        static string? PathOrNull(string? path) => string.IsNullOrWhiteSpace(path) ? null : path;
+        return new SortConfig
+        {
+            SourceDir = s.SourceDir,
+            DestinationDir = s.DestinationDir,
+            Recursive = s.Recursive,
+            TransferMode = s.TransferMode,
+            CollisionMode = s.CollisionMode,
+            GenerateM3u = s.GenerateM3u,
+            M3uPlacement = s.M3uPlacement,
+            AppendToDestination = s.AppendToDestination,
+            DatFile = PathOrNull(s.DatFile),
+            ChdDir = PathOrNull(s.ChdDir),
+            MameCategoryFile = PathOrNull(s.MameCategoryFile),
+            MameRatingFile = PathOrNull(s.MameRatingFile),
+            NamingConvention = s.NamingConvention,
+            Pattern = s.Pattern,
+            RestoreArticles = s.RestoreArticles,
+            SubfolderMultidisk = s.SubfolderMultidisk,
+            Filters = FilterConfig.FromSettings(s),
+            VerifyCopies = s.VerifyCopies,
+            VerifySha1 = s.VerifySha1,
+            VerifyArchiveContents = s.VerifyArchiveContents,
+            MatchChdByName = s.MatchChdByName,
+            IsolateUnmatched = s.IsolateUnmatched,
+            HashingParallelism = s.HashingParallelism,
+        };
     }
 
     /// <summary>Sets the DAT file (the Browse button of step 1).</summary>

@@ -159,7 +159,10 @@ public partial class MainWindow : Window
             // Shows column 10 in fourth position only; Columns keeps its order, so sort indices
             // from Columns.IndexOf still use the declared positions.
             tablePreview.Columns[10].DisplayIndex = 4;
-            tablePreview.ContextRequested += OnTablePreviewContextRequested;
+            // The badge panel is the status column's cell.
+            ((DataGridTemplateColumn)tablePreview.Columns[1]).CellTemplate = new FuncDataTemplate<PreviewRowViewModel>((_, _) => BuildBadgePanel());
+            // Tunnel: the grid's own ContextMenu opens on the bubble, after the row is selected here.
+            tablePreview.AddHandler(ContextRequestedEvent, OnTablePreviewContextRequested, RoutingStrategies.Tunnel);
             tablePreview.Sorting += OnTablePreviewSorting;
             // Posted at Loaded priority because the column headers exist as visual descendants
             // only after layout.
@@ -172,6 +175,12 @@ public partial class MainWindow : Window
             {
                 contextMenu.DataContext = ViewModel;
             }
+        }
+
+        if (this.FindControl<ItemsControl>("RelatedFilesList") is { } relatedFiles)
+        {
+            // The related-file block is the related list's item template.
+            relatedFiles.ItemTemplate = new FuncDataTemplate<RelatedFileViewModel>((_, _) => (Control)MainWindowContentBuilders.BuildContent(null!));
         }
 
         var editPattern = this.FindControl<TextBox>("EditPattern");
