@@ -201,7 +201,7 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         var s = Settings.Clone();
         static string? PathOrNull(string? path) => string.IsNullOrWhiteSpace(path) ? null : path;
-        return new SortConfig
+        var config = new SortConfig
         {
             SourceDir = s.SourceDir,
             DestinationDir = s.DestinationDir,
@@ -227,6 +227,9 @@ public sealed partial class MainViewModel : ViewModelBase
             IsolateUnmatched = s.IsolateUnmatched,
             HashingParallelism = s.HashingParallelism,
         };
+        // The pins reach the run, so a real run keeps the winners the table showed.
+        config.Filters.PinnedItemKeys = PreviewTable.PinnedKeys;
+        return config;
     }
 
     /// <summary>Sets the DAT file (the Browse button of step 1).</summary>

@@ -15,6 +15,9 @@ public sealed partial class PreviewTableViewModel : ViewModelBase
     private Dictionary<string, string>? _signatures;
     /// <summary>Item keys the user pinned as their game's winner; kept from one preview to the next.</summary>
     private readonly HashSet<string> _pinned = new(StringComparer.Ordinal);
+
+    /// <summary>A copy of the pinned item keys, for the next run's config.</summary>
+    internal IReadOnlySet<string> PinnedKeys => new HashSet<string>(_pinned, StringComparer.Ordinal);
     private SortExecutionResult? _result;
     private SortConfig? _config;
 

@@ -12,6 +12,9 @@ public sealed class FilterConfig
     /// </summary>
     public SortSettings Settings { get; init; } = new();
 
+    /// <summary>Item keys (<see cref="SortSelection.GetItemKey"/>) the user pinned as their game's winner.</summary>
+    public IReadOnlySet<string> PinnedItemKeys { get; set; } = new HashSet<string>();
+
     /// <summary>A config over a clone of <paramref name="settings"/>, with normalised priority codes.</summary>
     public static FilterConfig FromSettings(SortSettings settings)
     {

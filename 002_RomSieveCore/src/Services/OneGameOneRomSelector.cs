@@ -28,7 +28,8 @@ public sealed partial class OneGameOneRomSelector(IReleaseScoringService scoring
         if (settings.OneGameOneRom)
         {
             foreach (var family in valid.GroupBy(i => FamilyKey(i, catalog)))
-                Choose(family.ToList(), config, catalog, null);
+                Choose(family.ToList(), config, catalog,
+                    family.FirstOrDefault(i => config.Filters.PinnedItemKeys.Contains(SortSelection.GetItemKey(i))));
         }
         ApplyBudget(items, config);
     }

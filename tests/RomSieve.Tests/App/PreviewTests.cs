@@ -123,6 +123,11 @@ public sealed class PreviewTests : IDisposable
         var again = Game(vm, "Alpha").Files.Single(f => f.Key == loser.Key);
         Assert.True(again.IsForcedWinner);
         Assert.Equal(FileStatus.Valid, again.Status);
+
+        // The real run sorts the pinned release, as the table said.
+        await vm.Execution.ExecuteCommand.ExecuteAsync(null);
+        Assert.Equal(Path.GetFileName(again.Item.SourcePath),
+            Path.GetFileName(Assert.Single(Directory.GetFiles(Dst, "*", SearchOption.AllDirectories))));
     }
 
     /// <summary>Says yes to every confirmation and records it; shows nothing.</summary>
