@@ -64,9 +64,12 @@ public sealed partial class MainViewModel : ViewModelBase
         Navigation = new NavigationViewModel(this);
         Execution = new ExecutionViewModel(this);
         Directories = new DirectoriesViewModel(this);
-        Filters = new FiltersViewModel(localization, new TosecFiltersViewModel(), new NoIntroFiltersViewModel());
-        LanguagePriorities = new PriorityListViewModel();
-        CountryPriorities = new PriorityListViewModel();
+        Filters = new FiltersViewModel(localization, new TosecFiltersViewModel(Settings), new NoIntroFiltersViewModel(Settings));
+        LanguagePriorities = new PriorityListViewModel(() => Settings.PriorityLanguages, v => Settings.PriorityLanguages = v,
+            SortSettings.NormalizeLanguageCodes, PriorityListViewModel.LanguageName);
+        CountryPriorities = new PriorityListViewModel(() => Settings.PriorityCountries, v => Settings.PriorityCountries = v,
+            SortSettings.NormalizeCountryCodes, PriorityListViewModel.CountryName);
+        Tiebreaks = new TiebreakOrderViewModel(this);
         PreviewTable = new PreviewTableViewModel(this);
         PartialSort = new PartialSortViewModel(this);
         RelatedGroups = new RelatedGroupsViewModel();
@@ -127,6 +130,9 @@ public sealed partial class MainViewModel : ViewModelBase
 
     /// <summary>Country priorities of step 1.</summary>
     public PriorityListViewModel CountryPriorities { get; }
+
+    /// <summary>Tie-break order of step 1.</summary>
+    public TiebreakOrderViewModel Tiebreaks { get; }
 
     /// <summary>The preview table of step 2.</summary>
     public PreviewTableViewModel PreviewTable { get; }
@@ -193,6 +199,8 @@ public sealed partial class MainViewModel : ViewModelBase
         Log.RefreshTranslations();
         Updates.RefreshTranslations();
         Filters.RefreshTranslations();
+        Directories.RefreshTranslations();
+        Tiebreaks.RefreshTranslations();
         Navigation.RefreshIndicators();
     }
 

@@ -18,6 +18,10 @@ public sealed partial class SelectOptionItem<T> : ObservableObject
     [ObservableProperty]
     private string _label;
 
+    /// <summary>Whether the option is kept (the option check box of the MAME lists).</summary>
+    [ObservableProperty]
+    private bool _isKept;
+
     /// <summary>
     /// Initializes a new instance of the <see cref="SelectOptionItem{T}"/> class.
     /// </summary>

@@ -11,14 +11,14 @@ public partial class MainWindow : Window {
     private partial class MainWindowContentBuilders {
         /// <summary>
         /// Builds one option entry; both bindings read from the checkbox's DataContext, so each
-        /// item needs Name and IsKept.
+        /// item needs Label and IsKept (SelectOptionItem).
         /// </summary>
         public static object BuildCheckBoxContent(IServiceProvider provider) {
             var checkBox = new CheckBox {
                 FontSize = 11,
                 Margin = new Thickness(0, 2, 0, 2)
             };
-            checkBox.Bind(ContentControl.ContentProperty, new Binding("Name"));
+            checkBox.Bind(ContentControl.ContentProperty, new Binding("Label"));
             // TwoWay writes each toggle back into IsKept.
             checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsKept") { Mode = BindingMode.TwoWay });
             return checkBox;

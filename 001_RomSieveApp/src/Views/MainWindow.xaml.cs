@@ -196,10 +196,52 @@ public partial class MainWindow : Window
             }
         }
 
+        WireStep1Lists();
         Closing += OnWindowClosing;
 
         // Back from a file manager: a path may have changed.
         Activated += (_, _) => ViewModel.Navigation.RefreshIndicators();
+    }
+
+    /// <summary>
+    /// Step 1's lists take their item templates from the builders: the chip for the priorities, the
+    /// option check box for the MAME lists, a wrap panel for both; the pattern variables fill the
+    /// insert list and the tie-break flyout shows the left-out criteria.
+    /// </summary>
+    private void WireStep1Lists()
+    {
+        var chip = new FuncDataTemplate<PriorityItemViewModel>((_, _) => (Control)MainWindowContentBuilders.BuildView(null!));
+        foreach (var name in new[] { "ListPriorityLanguages", "ListPriorityCountries" })
+        {
+            if (this.FindControl<ItemsControl>(name) is { } list)
+            {
+                list.ItemTemplate = chip;
+                list.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)MainWindowContentBuilders.BuildHorizontalWrapPanel(null!));
+            }
+        }
+
+        var option = new FuncDataTemplate<SelectOptionItem<string>>((_, _) => (Control)MainWindowContentBuilders.BuildCheckBoxContent(null!));
+        foreach (var name in new[] { "ListMameCabinet", "ListMameCategories", "ListMameRatings" })
+        {
+            if (this.FindControl<ItemsControl>(name) is { } list)
+            {
+                list.ItemTemplate = option;
+                list.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)MainWindowContentBuilders.BuildHorizontalWrapPanelSecond(null!));
+            }
+        }
+
+        if (this.FindControl<DropDownButton>("BtnInsertVariable")?.Flyout is MenuFlyout variables)
+        {
+            var directories = ViewModel.Directories;
+            variables.ItemsSource = directories.Variables
+                .Select(v => new MenuItem { Header = v, Command = directories.InsertVariableCommand, CommandParameter = v })
+                .ToList();
+        }
+
+        if (this.FindControl<ContentControl>("TiebreakLeftOut") is { } leftOut)
+        {
+            leftOut.ContentTemplate = TiebreakLeftOutTemplate;
+        }
     }
 
     /// <summary>Puts the text caret where the pattern said it was, once the model list is gone.</summary>

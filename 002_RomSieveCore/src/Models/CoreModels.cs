@@ -33,6 +33,10 @@ public sealed class MameCategories(Dictionary<string, MameCategory> entries)
 
     /// <summary>The category of a set, null when the file does not list it.</summary>
     public MameCategory? Find(string setName) => _entries.GetValueOrDefault(setName);
+
+    /// <summary>The distinct main categories, sorted (what the category filter lists).</summary>
+    public IReadOnlyList<string> MainCategories =>
+        _entries.Values.Select(c => c.MainCategory).Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase).ToList();
 }
 
 /// <summary>Star ratings of MAME sets from a ratings file, looked up by set name (case-insensitive).</summary>
@@ -44,4 +48,7 @@ public sealed class MameRatings(Dictionary<string, int> ratings)
 
     /// <summary>The rating of a set, null when the file does not rate it.</summary>
     public int? Find(string setName) => _ratings.TryGetValue(setName, out var r) ? r : null;
+
+    /// <summary>The distinct ratings the file gives, lowest first.</summary>
+    public IReadOnlyList<int> Values => _ratings.Values.Distinct().Order().ToList();
 }
