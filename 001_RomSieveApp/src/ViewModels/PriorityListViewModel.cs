@@ -98,19 +98,25 @@ public sealed partial class PriorityListViewModel : ViewModelBase
         _write(_normalize(PriorityItems.Select(i => i.Code)));
     }
 
-    /// <summary>A language code's name ("fr" → French), the code itself when the system knows none.</summary>
-    public static string LanguageName(string code) => NameOf(code, c => CultureInfo.GetCultureInfo(c).DisplayName);
+    /// <summary>A language code's English name ("fr" → French), the code itself when the system knows none.</summary>
+    public static string LanguageName(string code) => NameOf(code, c => CultureInfo.GetCultureInfo(c).EnglishName);
 
-    /// <summary>A country code's name ("JP" → Japan), the code itself when the system knows none.</summary>
-    public static string CountryName(string code) => NameOf(code, c => new RegionInfo(c).DisplayName);
+    /// <summary>A country code's English name ("JP" → Japan), the code itself when the system knows none.</summary>
+    public static string CountryName(string code) => code switch
+    {
+        // ROM names use these for regions, not for the countries that own the ISO codes.
+        "AS" => "Asia",
+        "EU" => "Europe",
+        _ => NameOf(code, c => new RegionInfo(c).EnglishName),
+    };
 
     private static string NameOf(string code, Func<string, string> name)
     {
         try
         {
             var text = name(code);
-            // Unknown tags come back as the tag itself or as a placeholder naming it.
-            return text.Length == 0 || text.Contains(code, StringComparison.OrdinalIgnoreCase) ? code : text;
+            // An unknown tag comes back as itself or as a placeholder naming it ("Unknown language (xx)").
+            return text.Length == 0 || text.Contains("(" + code + ")", StringComparison.OrdinalIgnoreCase) ? code : text;
         }
         catch (ArgumentException)
         {

@@ -108,7 +108,9 @@ public partial class MainWindow : Window
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
-                    AncestorType = typeof(Window)
+                    AncestorType = typeof(Window),
+                    // The chip's context menu sits in a popup, outside the window's visual tree.
+                    Tree = TreeType.Logical
                 }
             };
     }
