@@ -162,6 +162,8 @@ public sealed partial class ExecutionViewModel : ViewModelBase
             var result = await run;
             Drain();
             _owner.PreviewTable.Load(result, config, keepPins: isDryRun);
+            if (isDryRun)
+                _owner.Tiebreaks.ShowDecidedCounts(result.Items);
             StopReasonText = result.StopReason is { } reason ? _owner.Localization.Format(reason) : string.Empty;
             return result;
         }
