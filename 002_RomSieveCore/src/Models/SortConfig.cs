@@ -13,6 +13,11 @@ public sealed class SortConfig
     public bool Recursive { get; set; } = true;
 
     /// <summary>
+    /// Whether zip members are scanned one by one; off, a zip is one file.
+    /// </summary>
+    public bool ScanArchives { get; set; } = true;
+
+    /// <summary>
     /// File transfer mode.
     /// </summary>
     public TransferMode TransferMode { get; set; }

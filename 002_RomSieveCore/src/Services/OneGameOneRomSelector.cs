@@ -118,7 +118,7 @@ public sealed partial class OneGameOneRomSelector(IReleaseScoringService scoring
     {
         var detail = by == TiebreakCriterion.None
             ? LocalizedMessage.Create("reason.1g1r_pinned", ("winner", winner))
-            : LocalizedMessage.Create("reason.1g1r_lost", ("criterion", by.ToString()), ("winner", winner));
+            : LocalizedMessage.Create("reason.1g1r_lost", ("criterion", LocalizedMessage.Create("tiebreak." + by.ToConfigString())), ("winner", winner));
         item.Status = FileStatus.Excluded;
         item.StatusReason = detail;
         item.Is1G1RWinner = false;

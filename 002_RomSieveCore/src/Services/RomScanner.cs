@@ -31,7 +31,7 @@ public sealed class RomScanner(IChecksumService checksums, ICrcCacheService cach
         foreach (var path in paths)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var members = path.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
+            var members = config.ScanArchives && path.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
                 ? cache.Headers.GetArchiveMembers(path, checksums)
                 : [];
             if (members.Count == 0)

@@ -254,7 +254,7 @@ public sealed partial class SortProcessorService(
             switch (i.Status)
             {
                 case FileStatus.Excluded when i.WinnerReference is not null:
-                    log(LogLevel.Skip, "sort.eliminated", [name, ("winner", i.WinnerReference), ("rule", i.EliminatedBy.ToString())]);
+                    log(LogLevel.Skip, "sort.eliminated", [name, ("winner", i.WinnerReference), ("rule", LocalizedMessage.Create("tiebreak." + i.EliminatedBy.ToConfigString()))]);
                     break;
                 case FileStatus.Excluded:
                     // The reason is itself a LocalizedMessage.

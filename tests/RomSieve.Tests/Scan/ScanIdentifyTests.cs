@@ -57,6 +57,10 @@ public sealed class ScanIdentifyTests : IDisposable
 
         // Without a DAT nothing is unmatched.
         Assert.DoesNotContain(await Run(again, config, null), i => i.Status == FileStatus.Unmatched);
+
+        // With archives not scanned, a zip is one file.
+        config.ScanArchives = false;
+        Assert.Contains(await Run(again, config, null), i => i.DisplayName == "set.zip" && i.ArchiveMember is null);
     }
 
     [Fact]
@@ -123,7 +127,7 @@ public sealed class ScanIdentifyTests : IDisposable
     private CrcCacheService Cache() => new(Path.Combine(_root, "cache", "crc_cache.json"));
 
     private static RomIdentifier Identifier(IChecksumService checksums, ICrcCacheService cache) =>
-        new(checksums, cache, new RomNameParser(FakeParser.Instance, FakeParser.Instance, FakeParser.Instance));
+        new(checksums, cache, new RomNameParser(new TosecParser(), new NoIntroRedumpParser(), new MameDescriptionParser()));
 
     private async Task<List<ProcessItem>> Run(IChecksumService checksums, SortConfig config, DatCatalog? catalog)
     {
@@ -208,14 +212,5 @@ public sealed class ScanIdentifyTests : IDisposable
 
         public IReadOnlyList<DamagedArchiveMember> FindDamagedMembers(string archivePath, CancellationToken cancellationToken) =>
             _inner.FindDamagedMembers(archivePath, cancellationToken);
-    }
-
-    private sealed class FakeParser : ITosecParser, INoIntroRedumpParser, IMameDescriptionParser
-    {
-        public static readonly FakeParser Instance = new();
-        public string RestoreTitleArticles(string title) => title;
-        public ParsedRomName ParseTosecFilename(string filename, string? filePath = null, long fileSize = 0) => new() { Title = filename };
-        public ParsedRomName Parse(string filename, string? filePath = null, long fileSize = 0) => new() { Title = filename };
-        public ParsedRomName Parse(DatGame game, string filename, string? filePath = null, long fileSize = 0) => new() { Title = game.Name };
     }
 }
