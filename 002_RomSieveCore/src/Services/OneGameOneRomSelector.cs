@@ -246,8 +246,9 @@ public sealed partial class OneGameOneRomSelector(IReleaseScoringService scoring
     internal static string SetKey(ProcessItem item, bool smart)
     {
         var p = item.Parsed;
+        // The files of one DAT game (a MAME set's ROMs and CHD, a disc's tracks) are one release.
         if (!item.IsMultiMedia)
-            return item.SourcePath + "|" + item.ArchiveMember;
+            return item.DatGameName is { } game ? "dat:" + game : item.SourcePath + "|" + item.ArchiveMember;
         // Smart grouping ignores per-disk flags ([cr], [a] …), so disks cracked or dumped
         // separately still make one set.
         return (smart

@@ -66,6 +66,8 @@ public sealed partial class SortProcessorService
             unit.Selected = selected is null || unit.Items.Any(i => selected.Contains(SortSelection.GetItemKey(i)));
             unit.Items.Sort((a, b) => (a.Parsed.DiskNumber ?? 0).CompareTo(b.Parsed.DiskNumber ?? 0));
             unit.Candidates.AddRange(unit.ZipPath is { } z ? [z] : unit.Items.Select(i => i.TargetPath!));
+            // The playlist is resolved with its set, so a renamed set never writes over another's playlist.
+            if (unit.M3uPath is not null) unit.Candidates.Add(unit.M3uPath);
             foreach (var i in unit.Items) i.IsOutsideSelection = !unit.Selected;
             var name = unit.Items[0].DisplayName;
             if (await IsAlreadyThereAsync(unit, cancellationToken).ConfigureAwait(false))
@@ -89,6 +91,7 @@ public sealed partial class SortProcessorService
                 continue;
             }
             if (unit.ZipPath is not null) unit.ZipPath = resolved[0];
+            if (unit.M3uPath is not null) unit.M3uPath = resolved[^1];
             for (var k = 0; k < unit.Items.Count; k++) unit.Items[k].TargetPath = unit.ZipPath ?? resolved[k];
             var key = !collided ? "sort.planned"
                 : config.CollisionMode == CollisionMode.Overwrite && resolved[0] == unit.Candidates[0] ? "sort.collision_overwritten"

@@ -253,7 +253,8 @@ public sealed partial class SortProcessorService(
             (string Name, object? Value) name = ("name", i.DisplayName);
             switch (i.Status)
             {
-                case FileStatus.Excluded when i.WinnerReference is not null:
+                // A loser to a pinned winner (EliminatedBy None) is logged with its reason below.
+                case FileStatus.Excluded when i.WinnerReference is not null && i.EliminatedBy != TiebreakCriterion.None:
                     log(LogLevel.Skip, "sort.eliminated", [name, ("winner", i.WinnerReference), ("rule", LocalizedMessage.Create("tiebreak." + i.EliminatedBy.ToConfigString()))]);
                     break;
                 case FileStatus.Excluded:

@@ -95,7 +95,8 @@ public sealed partial class TosecParser : ITosecParser
 
             stage = 2;
             if (cursor <= 1 && VideoTags.Contains(tag)) { p.Video = tag; cursor = 2; }
-            else if (cursor <= 2 && CountryRegex().IsMatch(tag)) { p.Countries.AddRange(tag.Split('-')); cursor = 3; }
+            // Two-letter copyright tags ("PD", "FW", "SW") are no TOSEC country code.
+            else if (cursor <= 2 && CountryRegex().IsMatch(tag) && !CopyrightTags.Contains(tag)) { p.Countries.AddRange(tag.Split('-')); cursor = 3; }
             else if (cursor <= 3 && LanguageRegex().IsMatch(tag))
             {
                 if (tag[0] != 'M')

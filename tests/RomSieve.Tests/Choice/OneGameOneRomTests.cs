@@ -110,6 +110,19 @@ public class OneGameOneRomTests
     }
 
     [Fact]
+    public void TheFilesOfOneDatGameWinOrLoseTogether()
+    {
+        ProcessItem Track(string name, string game, string lang) => Item(name, p => p.Languages = [lang], NamingConvention.Redump, game);
+        ProcessItem[] us = [Track("U.cue", "u", "en"), Track("U (Track 1).bin", "u", "en"), Track("U (Track 2).bin", "u", "en")];
+        ProcessItem[] jp = [Track("J.cue", "j", "ja"), Track("J (Track 1).bin", "j", "ja")];
+
+        Selector.Select([.. jp, .. us], Config(new SortSettings { PriorityLanguages = ["en"] }, NamingConvention.Redump), null);
+
+        Assert.All(us, i => Assert.True(i.Is1G1RWinner && i.Status == FileStatus.Valid));
+        Assert.All(jp, i => Assert.Equal((FileStatus.Excluded, TiebreakCriterion.LanguageRank), (i.Status, i.EliminatedBy)));
+    }
+
+    [Fact]
     public void ASetMissingADiskLosesAndIsDroppedWhenCompleteSetsOnly()
     {
         ProcessItem[] full = [Disk("Game (Disk 1 of 2).adf", 1, 2, "v1.0"), Disk("Game (Disk 2 of 2).adf", 2, 2, "v1.0")];

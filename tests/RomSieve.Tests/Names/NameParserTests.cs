@@ -38,6 +38,16 @@ public class NameParserTests
     }
 
     [Theory]
+    [InlineData("Game (1990)(Pub)(PD).adf")]
+    [InlineData("Game (1990)(Pub)(FW)(Disk 1 of 2).adf")]
+    public void TosecCopyrightRightAfterThePublisherIsNoCountry(string name)
+    {
+        var p = new TosecParser().ParseTosecFilename(name);
+        Assert.Empty(p.Countries);
+        Assert.True(p.IsPublicDomain || p.IsFreeware);
+    }
+
+    [Theory]
     [InlineData("Legend of Zelda, The - Link's Awakening, A", "The Legend of Zelda - A Link's Awakening")]
     [InlineData("Aventure, L': Part 2", "L'Aventure: Part 2")]
     [InlineData("Hello, World", "Hello, World")]

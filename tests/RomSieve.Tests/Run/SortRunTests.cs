@@ -211,6 +211,36 @@ public sealed class SortRunTests : IDisposable
     }
 
     [Fact]
+    public async Task ARenamedSetWritesItsOwnPlaylist()
+    {
+        await _sorter.ExecuteAsync(Config(), false);
+        var m3u = Directory.GetFiles(_dst, "*.m3u", SearchOption.AllDirectories).Single();
+        var old = File.ReadAllText(m3u);
+        Write("Beta (1991)(Acme)(Disk 2 of 2).adf", Bytes("changed"));
+        var config = Config();
+        config.AppendToDestination = true;
+        await _sorter.ExecuteAsync(config, false);
+
+        Assert.Equal(old, File.ReadAllText(m3u));
+        var renamed = Path.Combine(Path.GetDirectoryName(m3u)!, "Beta (1991)(Acme) (1).m3u");
+        Assert.All(File.ReadAllLines(renamed), l => Assert.EndsWith(" (1).adf", l));
+    }
+
+    [Fact]
+    public async Task ALoserToAPinnedWinnerIsLoggedWithItsReason()
+    {
+        Write("Alpha (1990)(Acme)(de).adf");
+        var config = Config();
+        config.Filters = FilterConfig.FromSettings(new SortSettings { OneGameOneRom = true, NamingConvention = NamingConvention.Tosec });
+        config.Filters.PinnedItemKeys = new HashSet<string> { Path.Combine(_src, "Alpha (1990)(Acme)(de).adf") };
+        var logs = new List<LogMessage>();
+        await _sorter.ExecuteAsync(config, logProgress: new Sync<LogMessage>(logs.Add));
+
+        var line = Assert.Single(logs, l => l.Message.Args.Contains(("name", "Alpha (1990)(Acme).adf")) && l.Level == LogLevel.Skip);
+        Assert.Equal("reason.1g1r_pinned", Assert.IsType<LocalizedMessage>(line.Message.Args.Single(a => a.Name == "reason").Value).Key);
+    }
+
+    [Fact]
     public async Task Move_IsJournalledAndTheCrcCacheFollowsTheFile()
     {
         var run = await _sorter.ExecuteAsync(Config(TransferMode.Move), false);
