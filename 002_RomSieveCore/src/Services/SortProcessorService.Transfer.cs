@@ -135,7 +135,9 @@ public sealed partial class SortProcessorService
         }
         foreach (var (item, path) in unit.Items.Zip(unit.Candidates))
         {
-            if (!File.Exists(path) || new FileInfo(path).Length != item.FileSize) return false;
+            // A symbolic link is judged by the file it points to.
+            if (!File.Exists(path) || (new FileInfo(path).ResolveLinkTarget(true) ?? new FileInfo(path)) is not FileInfo { Exists: true } file
+                || file.Length != item.FileSize) return false;
             var crc = cache.Get(path) ?? await checksums.ComputeCrc32Async(path, null, cancellationToken).ConfigureAwait(false);
             cache.Set(path, crc);
             if (!crc.Equals(item.Crc32, StringComparison.OrdinalIgnoreCase)) return false;

@@ -211,6 +211,16 @@ public sealed class SortRunTests : IDisposable
     }
 
     [Fact]
+    public async Task ASecondSymbolicLinkRunFindsItsLinksInPlace()
+    {
+        var config = Config(TransferMode.SymbolicLink);
+        await _sorter.ExecuteAsync(config, false);
+        config.AppendToDestination = true;
+        var second = await _sorter.ExecuteAsync(config, false);
+        Assert.Equal((4, 0), (second.Stats.AlreadyInDestinationCount, second.Stats.ProcessedCount));
+    }
+
+    [Fact]
     public async Task ARenamedSetWritesItsOwnPlaylist()
     {
         await _sorter.ExecuteAsync(Config(), false);
