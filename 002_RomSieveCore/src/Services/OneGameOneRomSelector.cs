@@ -23,6 +23,9 @@ public sealed partial class OneGameOneRomSelector(IReleaseScoringService scoring
     public void Select(IReadOnlyList<ProcessItem> items, SortConfig config, DatCatalog? catalog)
     {
         var settings = config.Filters.Settings;
+        // A pinned release is forced in, as SelectFamily does in the preview, even one a filter had dropped.
+        foreach (var pinned in items.Where(i => config.Filters.PinnedItemKeys.Contains(SortSelection.GetItemKey(i))))
+            (pinned.Status, pinned.StatusReason) = (FileStatus.Valid, null);
         var valid = items.Where(i => i.Status == FileStatus.Valid).ToList();
         MarkMultidiskSets(valid, settings.SmartMultidiskGrouping);
         if (settings.OneGameOneRom)

@@ -157,6 +157,12 @@ public class OneGameOneRomTests
         Selector.SelectFamily([old, newer], config, null);
         Assert.True(newer.Is1G1RWinner && newer.Status == FileStatus.Valid);
         Assert.Equal(TiebreakCriterion.Version, old.EliminatedBy);
+
+        // A run given the pin forces it in too, even a release a filter had dropped.
+        old.Status = FileStatus.Excluded;
+        config.Filters.PinnedItemKeys = new HashSet<string> { old.SourcePath };
+        Selector.Select([old, newer], config, null);
+        Assert.True(old.Is1G1RWinner && old.Status == FileStatus.Valid && newer.Status == FileStatus.Excluded);
     }
 
     [Theory]
