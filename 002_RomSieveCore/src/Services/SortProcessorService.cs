@@ -287,6 +287,8 @@ public sealed partial class SortProcessorService(
                 ?? game.Roms.FirstOrDefault(r => i.Sha1 is not null && i.Sha1.Equals(r.Sha1, StringComparison.OrdinalIgnoreCase))
                 ?? game.Roms.FirstOrDefault(r => r.Name.Equals(i.DisplayName, StringComparison.OrdinalIgnoreCase));
             if (rom is not null) (i.IsIdentifiedByName ? byName : byHash).Add(rom);
+            // A file known by its game's name (a MAME set's zip, a CHD) stands for that game's ROMs (or disks).
+            else if (i.IsIdentifiedByName) byName.UnionWith(game.Roms.Where(r => r.IsDisk == (i.Chd is not null)));
         }
         var missing = new List<DatRomEntry>();
         foreach (var g in catalog.Games)

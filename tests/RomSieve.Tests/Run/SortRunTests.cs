@@ -165,6 +165,15 @@ public sealed class SortRunTests : IDisposable
         Assert.StartsWith("Delta (1993)(Acme)\n  Delta (1993)(Acme).adf", File.ReadAllText(Path.Combine(_root, "m.txt")));
     }
 
+    [Fact]
+    public async Task AZipKnownByItsGameNameCountsAsNameMatchedInTheAudit()
+    {
+        var config = Config(dat: WriteDat());
+        config.ScanArchives = false;
+        var run = await _sorter.ExecuteAsync(config);
+        Assert.Equal((3, 1, 1), (run.Stats.DatMatchedCount, run.Stats.DatNameMatchedCount, run.Stats.DatMissingCount));
+    }
+
     [Theory]
     [InlineData(DatExportFormat.LogiqxXml)]
     [InlineData(DatExportFormat.ClrMamePro)]
