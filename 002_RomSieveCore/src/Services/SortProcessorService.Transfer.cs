@@ -24,7 +24,8 @@ public sealed partial class SortProcessorService
             var fileName = FileNameOf(item);
             string? target = item.Status switch
             {
-                FileStatus.Valid => paths.BuildTargetPath(item.Parsed, fileName, config, item.IsMultiMedia),
+                // A set beyond the MAME size budget is kept in the plan but not written.
+                FileStatus.Valid when !item.IsOutsideBudget => paths.BuildTargetPath(item.Parsed, fileName, config, item.IsMultiMedia),
                 FileStatus.Unmatched when config.IsolateUnmatched =>
                     Path.Combine(config.DestinationDir, UnmatchedFolder, paths.SanitizePathSegment(fileName)),
                 _ => null,

@@ -232,4 +232,14 @@ public class OneGameOneRomTests
         Assert.True(rev1.Is1G1RWinner);
         Assert.Equal((FileStatus.Excluded, TiebreakCriterion.Revision), (rev0.Status, rev0.EliminatedBy));
     }
+
+    [Fact]
+    public void MameSetsBeyondTheSizeBudgetAreFlaggedAndASmallerOneStillFits()
+    {
+        var config = Config(new SortSettings { MameSizeBudgetGb = 1500 / (1024.0 * 1024 * 1024) }, NamingConvention.Mame);
+        ProcessItem[] items = [.. "abc".Select(c => Item(c + ".zip", p => p.Title = c.ToString(), NamingConvention.Mame))];
+        items[2].FileSize = 400;
+        Selector.Select(items, config, null);
+        Assert.Equal([false, true, false], items.Select(i => i.IsOutsideBudget));
+    }
 }
