@@ -78,7 +78,9 @@ public sealed class AvaloniaDialogService(Func<Window?> owner) : IDialogService
 
     /// <inheritdoc />
     public async Task<bool> OpenFileAsync(string path) =>
-        owner() is { } window && await window.Launcher.LaunchFileInfoAsync(new FileInfo(path));
+        owner() is { } window && (Directory.Exists(path)
+            ? await window.Launcher.LaunchDirectoryInfoAsync(new DirectoryInfo(path))
+            : await window.Launcher.LaunchFileInfoAsync(new FileInfo(path)));
 
     /// <inheritdoc />
     public async Task ShowPreferencesAsync(PreferencesViewModel preferences)

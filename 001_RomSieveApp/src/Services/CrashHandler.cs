@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Avalonia.Threading;
 using RomSieve.App.Abstractions;
 using RomSieve.App.ViewModels;
@@ -18,6 +19,8 @@ public sealed class CrashHandler(CrashReportService reports, TextWriter fallback
     private IDialogService? _dialogs;
     private ILocalizationService? _localization;
     private LogViewModel? _log;
+    /// <summary>Exceptions already reported: Avalonia also faults the task of the dispatcher job that threw.</summary>
+    private readonly ConditionalWeakTable<Exception, Exception> _reported = new();
 
     /// <summary>The process's handler, set by Program.Main.</summary>
     public static CrashHandler? Current { get; set; }
@@ -52,6 +55,10 @@ public sealed class CrashHandler(CrashReportService reports, TextWriter fallback
     /// <summary>Writes the report and tells the user or the fallback writer; returns the report's path.</summary>
     internal string? Report(Exception exception)
     {
+        // The same exception coming back unobserved inside its task gets no second report.
+        if (exception is AggregateException aggregate && aggregate.InnerExceptions.All(e => _reported.TryGetValue(e, out _)))
+            return null;
+        _reported.AddOrUpdate(exception, exception);
         string? path = null;
         try
         {

@@ -14,6 +14,10 @@ public sealed partial class ExecutionViewModel : ViewModelBase
     private readonly MainViewModel _owner;
     private CancellationTokenSource? _cancellation;
     private Task _idle = Task.CompletedTask;
+    // What the shown texts were made from, so that a language switch writes them again.
+    private ProcessStats? _stats;
+    private SortProgress? _progress;
+    private LocalizedMessage? _stopReason;
 
     /// <summary>Creates the run of <paramref name="owner"/>.</summary>
     public ExecutionViewModel(MainViewModel owner) => _owner = owner;
@@ -85,10 +89,29 @@ public sealed partial class ExecutionViewModel : ViewModelBase
     private Task ExecuteAsync() => RunAsync(false, null);
 
     /// <summary>Shows a run's counts.</summary>
-    public void ShowStats(ProcessStats stats) => StatsText = _owner.Localization.Tr("execute.stats",
-        ("valid", stats.ValidCount), ("excluded", stats.ExcludedCount), ("not_selected", stats.NotSelectedCount),
-        ("unmatched", stats.UnmatchedCount), ("duplicates", stats.DuplicateCount), ("errors", stats.ErrorCount),
-        ("processed", stats.ProcessedCount), ("size", FormatSize(stats.ProcessedBytes)));
+    public void ShowStats(ProcessStats stats)
+    {
+        _stats = stats;
+        StatsText = _owner.Localization.Tr("execute.stats",
+            ("valid", stats.ValidCount), ("excluded", stats.ExcludedCount), ("not_selected", stats.NotSelectedCount),
+            ("unmatched", stats.UnmatchedCount), ("duplicates", stats.DuplicateCount), ("errors", stats.ErrorCount),
+            ("processed", stats.ProcessedCount), ("size", FormatSize(stats.ProcessedBytes)));
+    }
+
+    /// <summary>Writes the counts, the progress line and the stop reason again in the current language.</summary>
+    public void RefreshTranslations()
+    {
+        if (_stats is { } stats)
+            ShowStats(stats);
+        // A running run shows its progress again at its next report.
+        if (_progress is { } progress && !IsRunning)
+        {
+            ShowProgress(progress);
+            IsProgressIndeterminate = false;
+        }
+        if (_stopReason is { } reason)
+            StopReasonText = _owner.Localization.Format(reason);
+    }
 
     /// <summary>A byte count in B, KB, MB, GB or TB.</summary>
     internal static string FormatSize(long bytes)
@@ -125,6 +148,8 @@ public sealed partial class ExecutionViewModel : ViewModelBase
         ProgressValue = 0;
         IsProgressIndeterminate = true;
         ProgressText = EtaText = StopReasonText = string.Empty;
+        _progress = null;
+        _stopReason = null;
         _owner.Navigation.RefreshIndicators();
 
         var logs = new ConcurrentQueue<LogMessage>();
@@ -164,7 +189,8 @@ public sealed partial class ExecutionViewModel : ViewModelBase
             _owner.PreviewTable.Load(result, config, keepPins: isDryRun);
             if (isDryRun)
                 _owner.Tiebreaks.ShowDecidedCounts(result.Items);
-            StopReasonText = result.StopReason is { } reason ? _owner.Localization.Format(reason) : string.Empty;
+            _stopReason = result.StopReason;
+            StopReasonText = _stopReason is { } reason ? _owner.Localization.Format(reason) : string.Empty;
             return result;
         }
         catch (Exception ex)
@@ -187,6 +213,7 @@ public sealed partial class ExecutionViewModel : ViewModelBase
 
     private void ShowProgress(SortProgress progress)
     {
+        _progress = progress;
         IsProgressIndeterminate = progress.TotalCount == 0 && progress.TotalBytes == 0;
         ProgressValue = progress.TotalBytes > 0 ? 100.0 * progress.ProcessedBytes / progress.TotalBytes
             : progress.TotalCount > 0 ? 100.0 * progress.ProcessedCount / progress.TotalCount : 0;

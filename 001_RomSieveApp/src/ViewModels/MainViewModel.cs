@@ -201,6 +201,8 @@ public sealed partial class MainViewModel : ViewModelBase
         Filters.RefreshTranslations();
         Directories.RefreshTranslations();
         Tiebreaks.RefreshTranslations();
+        PreviewTable.RefreshTranslations();
+        Execution.RefreshTranslations();
         Navigation.RefreshIndicators();
     }
 

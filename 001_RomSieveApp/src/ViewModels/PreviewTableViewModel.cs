@@ -119,6 +119,17 @@ public sealed partial class PreviewTableViewModel : ViewModelBase
         _owner.Execution.ShowStats(keepPins && _pinned.Count > 0 ? _owner.SortProcessor.RecomputeStats(result.Items, result.Stats) : result.Stats);
     }
 
+    /// <summary>Re-reads the rows' texts and the selected row's entries in the current language.</summary>
+    public void RefreshTranslations()
+    {
+        foreach (var header in _groups)
+        {
+            header.Files.ForEach(f => f.Fill(f.Item, _owner.Localization, _config!));
+            header.Refresh(_owner.Localization);
+        }
+        OnSelectedRowChanged(SelectedRow);
+    }
+
     /// <summary>Shows a file's state as a real run reports it.</summary>
     internal void Update(ProcessItem item, SortConfig config)
     {

@@ -69,12 +69,13 @@ public sealed partial class TiebreakOrderViewModel : ViewModelBase
             ShowDecidedCounts(_lastRun);
     }
 
-    /// <summary>Shows, on each criterion, how many items of the last preview it eliminated.</summary>
+    /// <summary>Shows, on each criterion, how many games of the last preview it decided.</summary>
     public void ShowDecidedCounts(IReadOnlyList<ProcessItem> items)
     {
         _lastRun = items;
+        // One game has one winner: the disks of a set it left out count once.
         foreach (var row in Criteria)
-            row.DecidedGames = items.Count(i => i.EliminatedBy == row.Criterion);
+            row.DecidedGames = items.Where(i => i.EliminatedBy == row.Criterion).Select(i => i.WinnerReference).Distinct().Count();
     }
 
     [RelayCommand]

@@ -174,6 +174,9 @@ public partial class MainWindow : Window
             if (tablePreview.ContextMenu is { } contextMenu)
             {
                 contextMenu.DataContext = ViewModel;
+                // Pin and unpin rebuild the entries, so the chosen item has left the menu, which then
+                // no longer closes by itself.
+                contextMenu.AddHandler(MenuItem.ClickEvent, (_, _) => contextMenu.Close(), handledEventsToo: true);
             }
         }
 

@@ -89,6 +89,18 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Contains("boom", fallback.ToString());
     }
 
+    [Fact]
+    public void AnExceptionComingBackUnobservedInItsTaskIsReportedOnce()
+    {
+        var handler = new CrashHandler(new CrashReportService(Path.Combine(_dir, "crashes")), new StringWriter());
+        var exception = new InvalidOperationException("boom");
+
+        Assert.NotNull(handler.Report(exception));
+        Assert.Null(handler.Report(new AggregateException(exception)));
+        Assert.NotNull(handler.Report(new AggregateException(new InvalidOperationException("other"))));
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(_dir, "crashes")).Length);
+    }
+
     /// <summary>Answers every dialog with its default and shows nothing.</summary>
     private sealed class TestDialogs : IDialogService
     {

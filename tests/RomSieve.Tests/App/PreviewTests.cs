@@ -53,6 +53,14 @@ public sealed class PreviewTests : IDisposable
         Assert.Equal(2, Game(vm, "Beta").Files.Count);
         Assert.All(vm.PreviewTable.Rows, r => Assert.Equal(PreviewRowChange.None, r.Change));
 
+        // A language switch writes the rows and the counts again.
+        vm.Language = "en";
+        var (status, stats) = (Game(vm, "Alpha").StatusLabel, vm.Execution.StatsText);
+        vm.Language = "fr";
+        Assert.NotEqual(status, Game(vm, "Alpha").StatusLabel);
+        Assert.NotEqual(stats, vm.Execution.StatsText);
+        vm.Language = "en";
+
         vm.PreviewTable.SortPreviewByColumn(5);
         vm.PreviewTable.SortPreviewByColumn(5);
         Assert.False(vm.PreviewTable.IsSortAscending);

@@ -109,13 +109,15 @@ public sealed class Step1Tests : IDisposable
         Assert.False(video.HasNoEffect);
         Assert.True(tiebreaks.HasTiebreakLeftOut); // TOSEC leaves out driver status and parent/clone
 
-        tiebreaks.ShowDecidedCounts([Item(TiebreakCriterion.VideoStandard), Item(TiebreakCriterion.VideoStandard), Item(TiebreakCriterion.None)]);
+        // The two disks of a set that lost to "a" count as one game.
+        tiebreaks.ShowDecidedCounts([Item(TiebreakCriterion.VideoStandard, "a"), Item(TiebreakCriterion.VideoStandard, "a"),
+            Item(TiebreakCriterion.VideoStandard, "b"), Item(TiebreakCriterion.None, "c")]);
         Assert.Equal(2, video.DecidedGames);
         Assert.True(tiebreaks.Criteria.Single(c => c.Criterion == TiebreakCriterion.Version).DecidedNothing);
     }
 
-    private static ProcessItem Item(TiebreakCriterion by) =>
-        new() { SourcePath = "a.zip", FileSize = 1, Parsed = new ParsedRomName(), EliminatedBy = by };
+    private static ProcessItem Item(TiebreakCriterion by, string winner) =>
+        new() { SourcePath = "a.zip", FileSize = 1, Parsed = new ParsedRomName(), EliminatedBy = by, WinnerReference = winner };
 
     private sealed class NoDialogs : IDialogService
     {
