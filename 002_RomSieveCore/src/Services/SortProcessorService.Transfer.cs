@@ -285,25 +285,34 @@ public sealed partial class SortProcessorService
         var io = IoPath(zipPath);
         Directory.CreateDirectory(Path.GetDirectoryName(io)!);
         if (config.CollisionMode == CollisionMode.Overwrite && File.Exists(io)) File.Delete(io);
-        await using (var stream = new FileStream(io, FileMode.CreateNew))
-        using (var archive = new ZipArchive(stream, ZipArchiveMode.Create))
+        try
         {
-            foreach (var item in unit.Items)
+            await using (var stream = new FileStream(io, FileMode.CreateNew))
+            using (var archive = new ZipArchive(stream, ZipArchiveMode.Create))
             {
-                var entry = archive.CreateEntry(FileNameOf(item), CompressionLevel.Optimal);
-                await using var output = entry.Open();
-                if (!string.IsNullOrEmpty(item.ArchiveMember))
+                foreach (var item in unit.Items)
                 {
-                    using var source = ZipFile.OpenRead(item.SourcePath);
-                    await using var input = (source.GetEntry(item.ArchiveMember) ?? throw new FileNotFoundException(item.ArchiveMember)).Open();
-                    await input.CopyToAsync(output, cancellationToken).ConfigureAwait(false);
-                }
-                else
-                {
-                    await using var input = File.OpenRead(IoPath(item.SourcePath));
-                    await input.CopyToAsync(output, cancellationToken).ConfigureAwait(false);
+                    var entry = archive.CreateEntry(FileNameOf(item), CompressionLevel.Optimal);
+                    await using var output = entry.Open();
+                    if (!string.IsNullOrEmpty(item.ArchiveMember))
+                    {
+                        using var source = ZipFile.OpenRead(item.SourcePath);
+                        await using var input = (source.GetEntry(item.ArchiveMember) ?? throw new FileNotFoundException(item.ArchiveMember)).Open();
+                        await input.CopyToAsync(output, cancellationToken).ConfigureAwait(false);
+                    }
+                    else
+                    {
+                        await using var input = File.OpenRead(IoPath(item.SourcePath));
+                        await input.CopyToAsync(output, cancellationToken).ConfigureAwait(false);
+                    }
                 }
             }
+        }
+        catch (OperationCanceledException)
+        {
+            // A stopped run leaves no cut-off zip that a later run would take for a sorted one.
+            File.Delete(io);
+            throw;
         }
         var written = config.VerifyCopies ? checksums.GetArchiveMembers(zipPath) : null;
         foreach (var item in unit.Items)

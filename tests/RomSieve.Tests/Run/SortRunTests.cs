@@ -301,6 +301,15 @@ public sealed class SortRunTests : IDisposable
         Assert.Equal(4, run.Items.Count);
         Assert.InRange(run.Stats.ProcessedCount, 1, 2);
         Assert.NotNull(run.JournalPath);
+
+        // A zip cut off by the stop is not left behind.
+        using var zipCts = new CancellationTokenSource();
+        var zipConfig = Config(TransferMode.Zip);
+        zipConfig.AppendToDestination = true;
+        var zipped = await _sorter.ExecuteAsync(zipConfig, false, cancellationToken: zipCts.Token,
+            progress: new Sync<SortProgress>(p => { if (p.Message.Key == "sort.transferring") zipCts.Cancel(); }));
+        Assert.Equal("sort.stopped", zipped.StopReason?.Key);
+        Assert.Empty(Directory.GetFiles(_dst, "*.zip", SearchOption.AllDirectories));
     }
 
     [Fact]
