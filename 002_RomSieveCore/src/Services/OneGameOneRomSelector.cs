@@ -107,12 +107,14 @@ public sealed partial class OneGameOneRomSelector(IReleaseScoringService scoring
         var kept = new List<ProcessItem>();
         foreach (var disk in set.GroupBy(i => (object?)i.Parsed.DiskNumber ?? i))
         {
-            var copies = disk.OrderByDescending(i => scoring.GetReleaseCleanlinessScore(i.Parsed))
-                .ThenBy(NameOf, StringComparer.OrdinalIgnoreCase).ToList();
-            kept.Add(copies[0]);
-            int best = scoring.GetReleaseCleanlinessScore(copies[0].Parsed);
-            foreach (var copy in copies.Skip(1))
-                Lose(copy, scoring.GetReleaseCleanlinessScore(copy.Parsed) < best ? TiebreakCriterion.GoodDump : TiebreakCriterion.Name, NameOf(copies[0]));
+            // The files of one DAT game (a disc's cue and tracks) are one copy of the disk.
+            var copies = disk.GroupBy(i => (object?)i.DatGameName ?? i).Select(g => g.ToList())
+                .OrderByDescending(c => scoring.GetReleaseCleanlinessScore(c[0].Parsed))
+                .ThenBy(c => NameOf(c[0]), StringComparer.OrdinalIgnoreCase).ToList();
+            kept.AddRange(copies[0]);
+            int best = scoring.GetReleaseCleanlinessScore(copies[0][0].Parsed);
+            foreach (var copy in copies.Skip(1).SelectMany(c => c))
+                Lose(copy, scoring.GetReleaseCleanlinessScore(copy.Parsed) < best ? TiebreakCriterion.GoodDump : TiebreakCriterion.Name, NameOf(copies[0][0]));
         }
         return [.. kept.OrderBy(i => i.Parsed.DiskNumber)];
     }
@@ -249,9 +251,12 @@ public sealed partial class OneGameOneRomSelector(IReleaseScoringService scoring
     internal static string SetKey(ProcessItem item, bool smart)
     {
         var p = item.Parsed;
-        // The files of one DAT game (a MAME set's ROMs and CHD, a disc's tracks) are one release.
+        // The files of one DAT game (a MAME set's ROMs and CHD, a disc's tracks) are one release,
+        // and the DAT games of one set's discs are one set.
+        if (item.DatGameName is { } game)
+            return "dat:" + (item.IsMultiMedia ? DiskLabel().Replace(game, string.Empty) : game).ToLowerInvariant();
         if (!item.IsMultiMedia)
-            return item.DatGameName is { } game ? "dat:" + game : item.SourcePath + "|" + item.ArchiveMember;
+            return item.SourcePath + "|" + item.ArchiveMember;
         // Smart grouping ignores per-disk flags ([cr], [a] …), so disks cracked or dumped
         // separately still make one set.
         return (smart

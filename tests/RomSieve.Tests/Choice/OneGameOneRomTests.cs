@@ -138,6 +138,12 @@ public class OneGameOneRomTests
         Filter.Apply([again, .. full.Select(f => Disk(f.Parsed.FileName, f.Parsed.DiskNumber!.Value, 2))],
             FilterConfig.FromSettings(new SortSettings { CompleteMultidiskSetsOnly = true }), null);
         Assert.Equal("reason.incomplete_set", again.StatusReason?.Key);
+
+        // A disc's cue and tracks (one DAT game each disc) are that disc, not copies competing.
+        ProcessItem Track(string file, int disc) => Item(file, p => p.DiskNumber = disc, NamingConvention.Redump, $"Game (Disc {disc})");
+        ProcessItem[] discs = [Track("Game (Disc 1).cue", 1), Track("Game (Disc 1) (Track 1).bin", 1), Track("Game (Disc 2).cue", 2), Track("Game (Disc 2) (Track 1).bin", 2)];
+        Selector.Select(discs, Config(new SortSettings(), NamingConvention.Redump), null);
+        Assert.All(discs, i => Assert.True(i.Status == FileStatus.Valid && i.IsMultidiskComplete));
     }
 
     [Fact]
