@@ -1,5 +1,4 @@
 using RomSieve.App;
-using RomSieve.App.Abstractions;
 using RomSieve.App.Services;
 using RomSieve.App.ViewModels;
 using RomSieve.Core.Models;
@@ -99,20 +98,5 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Null(handler.Report(new AggregateException(exception)));
         Assert.NotNull(handler.Report(new AggregateException(new InvalidOperationException("other"))));
         Assert.Equal(2, Directory.GetFiles(Path.Combine(_dir, "crashes")).Length);
-    }
-
-    /// <summary>Answers every dialog with its default and shows nothing.</summary>
-    private sealed class TestDialogs : IDialogService
-    {
-        public Task<string?> PickFolderAsync(string title, string? initialDirectory = null) => Task.FromResult<string?>(null);
-        public Task<string?> PickOpenFileAsync(string title, IReadOnlyList<FileDialogFilter>? filters = null, string? initialDirectory = null) => Task.FromResult<string?>(null);
-        public Task<string?> PickSaveFileAsync(string title, string defaultFileName, IReadOnlyList<FileDialogFilter>? filters = null, string? initialDirectory = null) => Task.FromResult<string?>(null);
-        public Task ShowInfoAsync(string title, string message) => Task.CompletedTask;
-        public Task ShowWarningAsync(string title, string message) => Task.CompletedTask;
-        public Task ShowErrorAsync(string title, string message) => Task.CompletedTask;
-        public Task<bool> ShowConfirmationAsync(string title, string message) => Task.FromResult(true);
-        public Task OpenUrlAsync(string url) => Task.CompletedTask;
-        public Task<bool> OpenFileAsync(string path) => Task.FromResult(false);
-        public Task ShowPreferencesAsync(PreferencesViewModel preferences) => Task.CompletedTask;
     }
 }

@@ -1,5 +1,4 @@
 using RomSieve.App;
-using RomSieve.App.Abstractions;
 using RomSieve.App.ViewModels;
 using RomSieve.Core.Models;
 
@@ -9,7 +8,7 @@ namespace RomSieve.Tests.App;
 public sealed class PreviewTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("romsieve-preview-").FullName;
-    private readonly Dialogs _dialogs = new();
+    private readonly TestDialogs _dialogs = new();
 
     private string Src => Path.Combine(_dir, "src");
     private string Dst => Path.Combine(_dir, "dst");
@@ -136,25 +135,5 @@ public sealed class PreviewTests : IDisposable
         await vm.Execution.ExecuteCommand.ExecuteAsync(null);
         Assert.Equal(Path.GetFileName(again.Item.SourcePath),
             Path.GetFileName(Assert.Single(Directory.GetFiles(Dst, "*", SearchOption.AllDirectories))));
-    }
-
-    /// <summary>Says yes to every confirmation and records it; shows nothing.</summary>
-    private sealed class Dialogs : IDialogService
-    {
-        public List<string> Confirmed { get; } = [];
-        public Task<string?> PickFolderAsync(string title, string? initialDirectory = null) => Task.FromResult<string?>(null);
-        public Task<string?> PickOpenFileAsync(string title, IReadOnlyList<FileDialogFilter>? filters = null, string? initialDirectory = null) => Task.FromResult<string?>(null);
-        public Task<string?> PickSaveFileAsync(string title, string defaultFileName, IReadOnlyList<FileDialogFilter>? filters = null, string? initialDirectory = null) => Task.FromResult<string?>(null);
-        public Task ShowInfoAsync(string title, string message) => Task.CompletedTask;
-        public Task ShowWarningAsync(string title, string message) => Task.CompletedTask;
-        public Task ShowErrorAsync(string title, string message) => Task.CompletedTask;
-        public Task<bool> ShowConfirmationAsync(string title, string message)
-        {
-            Confirmed.Add(message);
-            return Task.FromResult(true);
-        }
-        public Task OpenUrlAsync(string url) => Task.CompletedTask;
-        public Task<bool> OpenFileAsync(string path) => Task.FromResult(false);
-        public Task ShowPreferencesAsync(PreferencesViewModel preferences) => Task.CompletedTask;
     }
 }

@@ -1,5 +1,4 @@
 using RomSieve.App;
-using RomSieve.App.Abstractions;
 using RomSieve.App.ViewModels;
 using RomSieve.Core.Models;
 
@@ -10,7 +9,7 @@ public sealed class Step1Tests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("romsieve-step1-").FullName;
 
-    private MainViewModel Create() => AppServiceCollectionExtensions.CreateMainViewModel(new NoDialogs(), Path.Combine(_dir, "config.json"));
+    private MainViewModel Create() => AppServiceCollectionExtensions.CreateMainViewModel(new TestDialogs(), Path.Combine(_dir, "config.json"));
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
@@ -118,18 +117,4 @@ public sealed class Step1Tests : IDisposable
 
     private static ProcessItem Item(TiebreakCriterion by, string winner) =>
         new() { SourcePath = "a.zip", FileSize = 1, Parsed = new ParsedRomName(), EliminatedBy = by, WinnerReference = winner };
-
-    private sealed class NoDialogs : IDialogService
-    {
-        public Task<string?> PickFolderAsync(string title, string? initialDirectory = null) => Task.FromResult<string?>(null);
-        public Task<string?> PickOpenFileAsync(string title, IReadOnlyList<FileDialogFilter>? filters = null, string? initialDirectory = null) => Task.FromResult<string?>(null);
-        public Task<string?> PickSaveFileAsync(string title, string defaultFileName, IReadOnlyList<FileDialogFilter>? filters = null, string? initialDirectory = null) => Task.FromResult<string?>(null);
-        public Task ShowInfoAsync(string title, string message) => Task.CompletedTask;
-        public Task ShowWarningAsync(string title, string message) => Task.CompletedTask;
-        public Task ShowErrorAsync(string title, string message) => Task.CompletedTask;
-        public Task<bool> ShowConfirmationAsync(string title, string message) => Task.FromResult(true);
-        public Task OpenUrlAsync(string url) => Task.CompletedTask;
-        public Task<bool> OpenFileAsync(string path) => Task.FromResult(false);
-        public Task ShowPreferencesAsync(PreferencesViewModel preferences) => Task.CompletedTask;
-    }
 }
