@@ -89,9 +89,10 @@ public sealed partial class PreviewTableViewModel : ViewModelBase
         if (keepPins)
         {
             _pinned.RemoveWhere(k => !_byKey.ContainsKey(k));
+            // The run already chose with the pins (FilterConfig.PinnedItemKeys): only their badges are left to show.
             foreach (var key in _pinned)
             {
-                ApplyPin(_byKey[key], true);
+                _byKey[key].IsForcedWinner = true;
             }
         }
 
@@ -116,7 +117,7 @@ public sealed partial class PreviewTableViewModel : ViewModelBase
         ApplySort();
         SelectedRow = null;
         _owner.PartialSort.SortCheckedCommand.NotifyCanExecuteChanged();
-        _owner.Execution.ShowStats(keepPins && _pinned.Count > 0 ? _owner.SortProcessor.RecomputeStats(result.Items, result.Stats) : result.Stats);
+        _owner.Execution.ShowStats(result.Stats);
     }
 
     /// <summary>Re-reads the rows' texts and the selected row's entries in the current language.</summary>
