@@ -99,7 +99,7 @@ public sealed partial class MainViewModel : ViewModelBase
     public string ConfigFilePath { get; }
 
     /// <summary>The session log file, beside config.json.</summary>
-    public string SessionLogPath => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)) ?? string.Empty, "session.log");
+    public string SessionLogPath => RunLogFile.GetDefaultPath(ConfigFilePath);
 
     /// <summary>The UI text service.</summary>
     public ILocalizationService Localization { get; }
