@@ -13,6 +13,7 @@ internal sealed class ZlibCodec
     private int _sent;
     private ZLibStream? _zlib;
     private bool _ended;
+    private bool _tookInput;
 
     /// <summary>Text of the last error, if any.</summary>
     public string? Message { get; private set; }
@@ -65,11 +66,16 @@ internal sealed class ZlibCodec
                 int n = Math.Min(AvailableBytesIn, ZlibConstants.WorkingBufferSizeDefault);
                 _zlib.Write(InputBuffer, NextIn, n);
                 NextIn += n;
+                _tookInput = true;
                 AvailableBytesIn -= n;
             }
             else if (flush == FlushType.Finish && !_ended)
             {
                 _zlib.Dispose(); // writes the final block and the Adler-32 trailer
+                // ZLibStream writes nothing for empty input: the header, an empty final block and
+                // the Adler-32 of nothing are written here (the header's level field is informative).
+                if (!_tookInput)
+                    _pending.Write([0x78, 0xDA, 0x03, 0x00, 0x00, 0x00, 0x00, 0x01]);
                 _ended = true;
             }
             else

@@ -228,7 +228,8 @@ public sealed partial class UpdateCheckerViewModel : ViewModelBase
     /// <summary>
     /// The GitHub Releases page URL (fallback).
     /// </summary>
-    private static readonly string ReleasesPageUrl = "https://github.com/example-owner/romsieve/releases";
+    private static readonly string ReleasesPageUrl =
+        $"https://github.com/{UpdateCheckService.DefaultRepositoryOwner}/{UpdateCheckService.DefaultRepositoryName}/releases";
 
     /// <summary>
     /// Validates that a release URL is HTTPS on github.com before opening it.

@@ -118,8 +118,8 @@ public static class MameCategoryFile
         bool isMature = remaining.Contains(MatureMark, StringComparison.OrdinalIgnoreCase);
         if (isMature)
         {
-            // The mark is removed before the kind prefix is read, so "Arcade: * Mature * /
-            // Shooter" yields main category "Shooter".
+            // The mark is removed before the kind prefix is read, and the separator it leaves in
+            // front is dropped below, so "Arcade: * Mature * / Shooter" yields main category "Shooter".
             remaining = remaining.Replace(MatureMark, string.Empty, StringComparison.OrdinalIgnoreCase).Trim();
         }
 
@@ -135,7 +135,7 @@ public static class MameCategoryFile
             firstGenreSeparator = remaining.IndexOf(GenreSeparator, StringComparison.Ordinal);
         }
 
-        string mainCategory = (firstGenreSeparator < 0 ? remaining : remaining[..firstGenreSeparator]).Trim();
+        string mainCategory = (firstGenreSeparator < 0 ? remaining : remaining[..firstGenreSeparator]).TrimStart(' ', '/').Trim();
         string? genre = firstGenreSeparator < 0
             ? null
             : remaining[(firstGenreSeparator + GenreSeparator.Length)..].Trim();

@@ -38,6 +38,13 @@ public class MameCategoryFileTests
         Assert.Equal(false, categories.Find("c64")?.IsArcade);
         Assert.Null(categories.Find("missing"));
     }
+
+    [Fact]
+    public void Mature_mark_in_front_leaves_no_separator_in_the_main_category()
+    {
+        Assert.Equal(new MameCategory("Shooter", "Vertical", true, null), MameCategoryFile.ParseCategory("* Mature * / Shooter / Vertical"));
+        Assert.Equal(new MameCategory("Shooter", null, true, true), MameCategoryFile.ParseCategory("Arcade: * Mature * / Shooter"));
+    }
 }
 
 public class TiebreakOrderTests

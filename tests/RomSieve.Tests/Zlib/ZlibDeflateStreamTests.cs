@@ -23,8 +23,15 @@ public class ZlibDeflateStreamTests
         return result.ToArray();
     }
 
+    [Fact]
+    public void Dispose_with_nothing_written_gives_the_zlib_stream_of_empty_input()
+    {
+        var output = new MemoryStream();
+        new ZlibDeflateStream(output, leaveOpen: true).Dispose();
+        Assert.Equal(new byte[] { 0x78, 0xDA, 0x03, 0x00, 0x00, 0x00, 0x00, 0x01 }, output.ToArray());
+    }
+
     [Theory]
-    [InlineData(0)]
     [InlineData(3 << 20)]
     public void Write_then_dispose_gives_a_zlib_stream_of_the_input(int size)
     {
