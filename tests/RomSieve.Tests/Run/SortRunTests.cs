@@ -89,6 +89,33 @@ public sealed class SortRunTests : IDisposable
         return path;
     }
 
+    /// <summary>
+    /// MAME -listxml sets in the folder "mame" and their DAT: clone puckman shares pacman.6f with
+    /// its parent, neogeo is a BIOS. Returns the DAT's path.
+    /// </summary>
+    private string WriteMameSets()
+    {
+        var roms = new[] { "pacman.6e", "pacman.6f", "pm1.6e", "sp-s2.sp1" }.ToDictionary(n => n, Bytes);
+        (string Name, string Attrs, string Desc, string[] Roms)[] sets =
+            [("pacman", "", "Pac-Man", ["pacman.6e", "pacman.6f"]), ("puckman", " cloneof=\"pacman\"", "Puck Man", ["pm1.6e", "pacman.6f"]),
+             ("neogeo", " isbios=\"yes\"", "Neo-Geo", ["sp-s2.sp1"])];
+        var folder = Directory.CreateDirectory(Path.Combine(_root, "mame")).FullName;
+        foreach (var set in sets)
+        {
+            using var zip = ZipFile.Open(Path.Combine(folder, set.Name + ".zip"), ZipArchiveMode.Create);
+            foreach (var rom in set.Roms)
+            {
+                using var entry = zip.CreateEntry(rom).Open();
+                entry.Write(roms[rom]);
+            }
+        }
+        var machines = sets.Select(m => $"<machine name=\"{m.Name}\"{m.Attrs}><description>{m.Desc}</description><year>1980</year><manufacturer>Namco</manufacturer>"
+            + string.Concat(m.Roms.Select(r => $"<rom name=\"{r}\" size=\"{roms[r].Length}\" crc=\"{Crc(roms[r])}\"/>")) + "</machine>");
+        var path = Path.Combine(_root, "mame.xml");
+        File.WriteAllText(path, $"<?xml version=\"1.0\"?><mame build=\"0.260\">{string.Concat(machines)}</mame>");
+        return path;
+    }
+
     private byte[] ReadTarget(ProcessItem item)
     {
         if (!item.FinalTargetPath!.EndsWith(".zip")) return File.ReadAllBytes(item.FinalTargetPath);
@@ -172,6 +199,16 @@ public sealed class SortRunTests : IDisposable
         config.ScanArchives = false;
         var run = await _sorter.ExecuteAsync(config);
         Assert.Equal((3, 1, 1), (run.Stats.DatMatchedCount, run.Stats.DatNameMatchedCount, run.Stats.DatMissingCount));
+    }
+
+    [Fact]
+    public async Task AShareOfTheParentMarkedDuplicateStillCountsInTheCloneAudit()
+    {
+        var config = Config(dat: WriteMameSets());
+        (config.SourceDir, config.NamingConvention) = (Path.Combine(_root, "mame"), NamingConvention.Mame);
+        var run = await _sorter.ExecuteAsync(config, isDryRun: true);
+        Assert.Contains(run.Items, i => i.Status == FileStatus.Duplicate);
+        Assert.Empty(run.MissingRoms);
     }
 
     [Theory]
