@@ -107,8 +107,9 @@ public sealed partial class OneGameOneRomSelector(IReleaseScoringService scoring
         var kept = new List<ProcessItem>();
         foreach (var disk in set.GroupBy(i => (object?)i.Parsed.DiskNumber ?? i))
         {
-            // The files of one DAT game (a disc's cue and tracks) are one copy of the disk.
-            var copies = disk.GroupBy(i => (object?)i.DatGameName ?? i).Select(g => g.ToList())
+            // The files of one DAT game, else of one name beside each other (a disc's cue and
+            // tracks), are one copy of the disk.
+            var copies = disk.GroupBy(i => i.DatGameName ?? Path.ChangeExtension(SortSelection.GetItemKey(i), null)).Select(g => g.ToList())
                 .OrderByDescending(c => scoring.GetReleaseCleanlinessScore(c[0].Parsed))
                 .ThenBy(c => NameOf(c[0]), StringComparer.OrdinalIgnoreCase).ToList();
             kept.AddRange(copies[0]);
@@ -261,9 +262,13 @@ public sealed partial class OneGameOneRomSelector(IReleaseScoringService scoring
         // separately still make one set.
         return (smart
             ? string.Join("|", p.System, p.Title, p.Version, p.Revision, p.Date, p.Publisher, string.Join(",", p.Countries),
-                string.Join(",", p.Languages), p.Video, p.DevStatus, p.DiskTotal, p.Extension)
-            : DiskLabel().Replace(NameOf(item), string.Empty)).ToLowerInvariant();
+                string.Join(",", p.Languages), p.Video, p.DevStatus, p.DiskTotal, DiscFormat(p.Extension))
+            : DiskLabel().Replace(Path.ChangeExtension(NameOf(item), DiscFormat(Path.GetExtension(NameOf(item)))), string.Empty)).ToLowerInvariant();
     }
+
+    // A disc's sheet (cue, gdi, ccd) and its track images are one format, so they make one set.
+    private static string DiscFormat(string extension) =>
+        extension.ToLowerInvariant() is ".cue" or ".gdi" or ".ccd" or ".bin" or ".img" or ".raw" or ".sub" ? ".disc" : extension;
 
     /// <summary>Sets IsMultidiskComplete on each multi-disk item: false when a disk of its set is missing.</summary>
     internal static void MarkMultidiskSets(IEnumerable<ProcessItem> items, bool smart)

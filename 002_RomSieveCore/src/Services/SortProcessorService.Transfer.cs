@@ -326,13 +326,17 @@ public sealed partial class SortProcessorService
         }
     }
 
-    /// <summary>The set's disks in order, as paths relative to the playlist, with forward slashes.</summary>
+    /// <summary>
+    /// The set's disks in order, each once by the file an emulator opens (its cue, gdi or ccd sheet,
+    /// else its image), as paths relative to the playlist, with forward slashes.
+    /// </summary>
     private async Task WritePlaylistAsync(Unit unit, CancellationToken cancellationToken)
     {
         var m3u = unit.M3uPath!;
         var dir = Path.GetDirectoryName(m3u)!;
         Directory.CreateDirectory(dir);
-        var lines = unit.Items.Where(i => i.FinalTargetPath is not null)
+        var lines = unit.Items.Where(i => i.FinalTargetPath is not null).GroupBy(i => (object?)i.Parsed.DiskNumber ?? i)
+            .Select(d => d.FirstOrDefault(i => Path.GetExtension(i.FinalTargetPath!).ToLowerInvariant() is ".cue" or ".gdi" or ".ccd") ?? d.First())
             .Select(i => Path.GetRelativePath(dir, i.FinalTargetPath!).Replace('\\', '/'));
         await File.WriteAllLinesAsync(IoPath(m3u), lines, cancellationToken).ConfigureAwait(false);
         journal.Record(JournalOperationKind.Playlist, string.Empty, m3u);

@@ -282,6 +282,26 @@ public sealed class SortRunTests : IDisposable
         Assert.All(File.ReadAllLines(renamed), l => Assert.EndsWith(" (1).adf", l));
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task ADiscsCueAndBinStayTogetherAndThePlaylistNamesEachDiscByItsCue(bool withDat)
+    {
+        string[] files = ["Star Voyage (USA) (Disc 1).cue", "Star Voyage (USA) (Disc 1).bin", "Star Voyage (USA) (Disc 2).cue", "Star Voyage (USA) (Disc 2).bin"];
+        foreach (var f in files) Write(f);
+        var dat = Path.Combine(_root, "redump.dat");
+        File.WriteAllText(dat, "<?xml version=\"1.0\"?><datafile><header><name>Redump</name></header>" + string.Concat(files.GroupBy(f => Path.GetFileNameWithoutExtension(f))
+            .Select(g => $"<game name=\"{g.Key}\"><description>{g.Key}</description>" + string.Concat(g.Select(f => $"<rom name=\"{f}\" size=\"{_content[f].Length}\" crc=\"{Crc(_content[f])}\"/>")) + "</game>")) + "</datafile>");
+        var config = Config(dat: withDat ? dat : null);
+        (config.NamingConvention, config.Pattern) = (NamingConvention.Redump, "{title}/");
+        config.Filters = FilterConfig.FromSettings(new SortSettings { OneGameOneRom = true, NamingConvention = NamingConvention.Redump });
+        var run = await _sorter.ExecuteAsync(config, isDryRun: false);
+
+        Assert.All(files, f => Assert.Equal(FileStatus.Valid, run.Items.Single(i => i.DisplayName == f).Status));
+        var m3u = Directory.GetFiles(_dst, "Star Voyage*.m3u", SearchOption.AllDirectories);
+        Assert.Equal(["Star Voyage (USA) (Disc 1).cue", "Star Voyage (USA) (Disc 2).cue"], File.ReadAllLines(Assert.Single(m3u)).Select(Path.GetFileName));
+    }
+
     [Fact]
     public async Task ALoserToAPinnedWinnerIsLoggedWithItsReason()
     {
