@@ -109,7 +109,7 @@ public sealed class RomIdentifier(IChecksumService checksums, ICrcCacheService c
             item.ErrorMessage = ex.Message;
             item.StatusReason = LocalizedMessage.Verbatim(ex.Message);
         }
-        item.Parsed = parser.Parse(item.DisplayName, config.NamingConvention, game, path, entry.FileSize);
+        item.Parsed = parser.Parse(item.DisplayName, RomNameParser.ConventionFor(config, catalog), game, path, entry.FileSize);
         return item;
     }
 
@@ -125,7 +125,7 @@ public sealed class RomIdentifier(IChecksumService checksums, ICrcCacheService c
             game = new[] { chd.Sha1, chd.RawSha1 }.OfType<string>()
                 .SelectMany(catalog.FindBySha1).Select(h => h.Game).FirstOrDefault();
             // MAME names disks without the .chd extension.
-            if (game is null && config.MatchChdByName && config.NamingConvention is NamingConvention.Mame or NamingConvention.MameSoftwareList)
+            if (game is null && config.MatchChdByName && RomNameParser.ConventionFor(config, catalog) is NamingConvention.Mame or NamingConvention.MameSoftwareList)
                 item.IsIdentifiedByName = (game = catalog.FindByRomName(stem).Select(h => h.Game).FirstOrDefault()) is not null;
         }
         else

@@ -11,6 +11,10 @@ public sealed partial class RomNameParser(ITosecParser tosec, INoIntroRedumpPars
     [GeneratedRegex(@"\((?:1[89]|20)[\dx]{2}(?:-[\dx]{2}){0,2}\)\(")]
     private static partial Regex TosecShapeRegex();
 
+    /// <summary>The run's convention; Auto takes the one the loaded DAT names, if any, else Parse picks one from the name.</summary>
+    public static NamingConvention ConventionFor(SortConfig config, DatCatalog? catalog) =>
+        config.NamingConvention == NamingConvention.Auto && catalog is not null ? catalog.Header.Convention : config.NamingConvention;
+
     /// <summary>The parsed name; a DAT game, when matched, gives MAME its description, year and manufacturer.</summary>
     public ParsedRomName Parse(string fileName, NamingConvention convention, DatGame? game = null, string? filePath = null, long fileSize = 0)
     {

@@ -217,7 +217,7 @@ public sealed partial class SortProcessorService(
                 Crc32 = rom?.Crc ?? string.Empty,
                 Sha1 = rom?.Sha1,
                 DatGameName = game.Name,
-                Parsed = parser.Parse(game.Name + (rom is null ? string.Empty : Path.GetExtension(rom.Name)), config.NamingConvention, game),
+                Parsed = parser.Parse(game.Name + (rom is null ? string.Empty : Path.GetExtension(rom.Name)), RomNameParser.ConventionFor(config, catalog), game),
             });
             if (items.Count % 500 == 0)
                 progress?.Report(new SortProgress(items.Count, catalog.Games.Count, 0, 0, 0, LocalizedMessage.Create("sort.phase_catalog")));

@@ -211,6 +211,17 @@ public sealed class SortRunTests : IDisposable
         Assert.Empty(run.MissingRoms);
     }
 
+    [Fact]
+    public async Task AutoConventionTakesTheDatsConvention()
+    {
+        var config = Config(dat: WriteMameSets());
+        (config.SourceDir, config.NamingConvention) = (Path.Combine(_root, "mame"), NamingConvention.Auto);
+        config.Filters = FilterConfig.FromSettings(new SortSettings { MameExcludeBios = true });
+        var run = await _sorter.ExecuteAsync(config, isDryRun: true);
+        Assert.Equal("Pac-Man", run.Items.First(i => i.DatGameName == "pacman").Parsed.Title);
+        Assert.All(run.Items.Where(i => i.DatGameName == "neogeo"), i => Assert.Equal(FileStatus.Excluded, i.Status));
+    }
+
     [Theory]
     [InlineData(DatExportFormat.LogiqxXml)]
     [InlineData(DatExportFormat.ClrMamePro)]
