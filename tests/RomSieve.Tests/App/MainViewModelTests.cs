@@ -42,6 +42,14 @@ public sealed class MainViewModelTests : IDisposable
     }
 
     [Fact]
+    public async Task WithNoReleaseTheReleasePageIsTheCheckedRepositorys()
+    {
+        var dialogs = new TestDialogs();
+        await AppServiceCollectionExtensions.CreateMainViewModel(dialogs, ConfigPath).Updates.OpenReleasePageAsync();
+        Assert.Equal(["https://github.com/galrivio/romsieve/releases"], dialogs.OpenedUrls);
+    }
+
+    [Fact]
     public void LanguageSwitchReRendersTheLogAndTheUiStrings()
     {
         var vm = Create();

@@ -18,7 +18,12 @@ internal sealed class TestDialogs : IDialogService
         Confirmed.Add(message);
         return Task.FromResult(true);
     }
-    public Task OpenUrlAsync(string url) => Task.CompletedTask;
+    public List<string> OpenedUrls { get; } = [];
+    public Task OpenUrlAsync(string url)
+    {
+        OpenedUrls.Add(url);
+        return Task.CompletedTask;
+    }
     public Task<bool> OpenFileAsync(string path) => Task.FromResult(false);
     public Task ShowPreferencesAsync(PreferencesViewModel preferences) => Task.CompletedTask;
 }
