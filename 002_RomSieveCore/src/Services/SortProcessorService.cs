@@ -287,13 +287,13 @@ public sealed partial class SortProcessorService(
                 ?? game.Roms.FirstOrDefault(r => i.Sha1 is not null && i.Sha1.Equals(r.Sha1, StringComparison.OrdinalIgnoreCase))
                 ?? game.Roms.FirstOrDefault(r => r.Name.Equals(i.DisplayName, StringComparison.OrdinalIgnoreCase));
             if (rom is not null) (i.IsIdentifiedByName ? byName : byHash).Add(rom);
+            // A file known by its game's name (a MAME set's zip, a CHD) stands for that game's ROMs (or disks).
+            else if (i.IsIdentifiedByName) byName.UnionWith(game.Roms.Where(r => r.IsDisk == (i.Chd is not null)));
             // A file matched by hash proves every DAT ROM of that hash present, whatever its status
             // (a ROM that a clone shares with its parent is in both games).
             if (!i.IsIdentifiedByName)
                 byHash.UnionWith(catalog.FindByCrc(i.Crc32, i.FileSize).Concat(i.Sha1 is null ? [] : catalog.FindBySha1(i.Sha1))
                     .Where(h => i.Sha1 is null || h.Rom.Sha1 is null || i.Sha1.Equals(h.Rom.Sha1, StringComparison.OrdinalIgnoreCase)).Select(h => h.Rom));
-            // A file known by its game's name (a MAME set's zip, a CHD) stands for that game's ROMs (or disks).
-            else if (i.IsIdentifiedByName) byName.UnionWith(game.Roms.Where(r => r.IsDisk == (i.Chd is not null)));
         }
         var missing = new List<DatRomEntry>();
         foreach (var g in catalog.Games)
