@@ -7,7 +7,8 @@ namespace RomSieve.Core.Services;
 /// <summary>Keeps one release per game (1G1R) by the convention's tie-break order.</summary>
 public sealed partial class OneGameOneRomSelector(IReleaseScoringService scoring)
 {
-    [GeneratedRegex(@"\s*\((?:Disk|Disc|Tape|Side|Part)\s[^()]*\)", RegexOptions.IgnoreCase)]
+    // A disc's "(Track N)" is part of that disc, as the disk label is part of one set.
+    [GeneratedRegex(@"\s*\((?:Disk|Disc|Tape|Side|Part|Track)\s[^()]*\)", RegexOptions.IgnoreCase)]
     private static partial Regex DiskLabel();
 
     [GeneratedRegex(@"^(.*),\s*(The|An|A|Der|Die|Das|Le|La|Les|El|Los|Las|Il|De|Het)$", RegexOptions.IgnoreCase)]
@@ -109,7 +110,7 @@ public sealed partial class OneGameOneRomSelector(IReleaseScoringService scoring
         {
             // The files of one DAT game, else of one name beside each other (a disc's cue and
             // tracks), are one copy of the disk.
-            var copies = disk.GroupBy(i => i.DatGameName ?? Path.ChangeExtension(SortSelection.GetItemKey(i), null)).Select(g => g.ToList())
+            var copies = disk.GroupBy(i => i.DatGameName ?? DiskLabel().Replace(Path.ChangeExtension(SortSelection.GetItemKey(i), null), string.Empty)).Select(g => g.ToList())
                 .OrderByDescending(c => scoring.GetReleaseCleanlinessScore(c[0].Parsed))
                 .ThenBy(c => NameOf(c[0]), StringComparer.OrdinalIgnoreCase).ToList();
             kept.AddRange(copies[0]);
@@ -257,7 +258,9 @@ public sealed partial class OneGameOneRomSelector(IReleaseScoringService scoring
         if (item.DatGameName is { } game)
             return "dat:" + (item.IsMultiMedia ? DiskLabel().Replace(game, string.Empty) : game).ToLowerInvariant();
         if (!item.IsMultiMedia)
-            return item.SourcePath + "|" + item.ArchiveMember;
+            return DiscFormat(p.Extension) == ".disc"
+                ? DiskLabel().Replace(Path.ChangeExtension(SortSelection.GetItemKey(item), ".disc"), string.Empty)
+                : item.SourcePath + "|" + item.ArchiveMember;
         // Smart grouping ignores per-disk flags ([cr], [a] …), so disks cracked or dumped
         // separately still make one set.
         return (smart

@@ -30,7 +30,7 @@ public sealed partial class PathOrganizerService(ITosecParser tosec) : IPathOrga
     private static partial Regex VariableRegex();
 
     /// <summary>A media label such as "(Disk 1 of 2)", "(Disc 2)" or "(Side A)", with the space before it.</summary>
-    [GeneratedRegex(@"\s*\((?:Disk|Disc|Side|Tape|Part)\b[^()]*\)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"\s*\((?:Disk|Disc|Side|Tape|Part|Track)\b[^()]*\)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex MediaLabelRegex();
 
     /// <summary>Replaces characters invalid in a file name, trims trailing dots and spaces, and guards reserved device names.</summary>

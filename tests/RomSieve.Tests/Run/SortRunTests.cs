@@ -296,12 +296,13 @@ public sealed class SortRunTests : IDisposable
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public async Task ADiscsCueAndBinStayTogetherAndThePlaylistNamesEachDiscByItsCue(bool withDat)
+    public async Task ADiscsCueAndTracksStayTogetherAndThePlaylistNamesEachDiscByItsCue(bool withDat)
     {
-        string[] files = ["Star Voyage (USA) (Disc 1).cue", "Star Voyage (USA) (Disc 1).bin", "Star Voyage (USA) (Disc 2).cue", "Star Voyage (USA) (Disc 2).bin"];
+        string[] files = ["Star Voyage (USA) (Disc 1).cue", "Star Voyage (USA) (Disc 1) (Track 1).bin", "Star Voyage (USA) (Disc 1) (Track 2).bin",
+            "Star Voyage (USA) (Disc 2).cue", "Star Voyage (USA) (Disc 2).bin"];
         foreach (var f in files) Write(f);
         var dat = Path.Combine(_root, "redump.dat");
-        File.WriteAllText(dat, "<?xml version=\"1.0\"?><datafile><header><name>Redump</name></header>" + string.Concat(files.GroupBy(f => Path.GetFileNameWithoutExtension(f))
+        File.WriteAllText(dat, "<?xml version=\"1.0\"?><datafile><header><name>Redump</name></header>" + string.Concat(files.GroupBy(f => Path.GetFileNameWithoutExtension(f).Split(" (Track")[0])
             .Select(g => $"<game name=\"{g.Key}\"><description>{g.Key}</description>" + string.Concat(g.Select(f => $"<rom name=\"{f}\" size=\"{_content[f].Length}\" crc=\"{Crc(_content[f])}\"/>")) + "</game>")) + "</datafile>");
         var config = Config(dat: withDat ? dat : null);
         (config.NamingConvention, config.Pattern) = (NamingConvention.Redump, "{title}/");
@@ -311,6 +312,22 @@ public sealed class SortRunTests : IDisposable
         Assert.All(files, f => Assert.Equal(FileStatus.Valid, run.Items.Single(i => i.DisplayName == f).Status));
         var m3u = Directory.GetFiles(_dst, "Star Voyage*.m3u", SearchOption.AllDirectories);
         Assert.Equal(["Star Voyage (USA) (Disc 1).cue", "Star Voyage (USA) (Disc 2).cue"], File.ReadAllLines(Assert.Single(m3u)).Select(Path.GetFileName));
+        Assert.Single(run.Items.Where(i => files.Contains(i.DisplayName)).Select(i => Path.GetDirectoryName(i.FinalTargetPath)).Distinct());
+    }
+
+    [Fact]
+    public async Task WithoutADatOneGameOneRomKeepsOrDropsADiscsCueAndTracksTogether()
+    {
+        string[] files = ["Moon Run (USA).cue", "Moon Run (USA) (Track 1).bin", "Moon Run (USA) (Track 2).bin", "Moon Run (Japan).cue", "Moon Run (Japan) (Track 1).bin"];
+        foreach (var f in files) Write(f);
+        var config = Config();
+        (config.NamingConvention, config.Pattern) = (NamingConvention.Redump, "{title}/");
+        config.Filters = FilterConfig.FromSettings(new SortSettings { OneGameOneRom = true, NamingConvention = NamingConvention.Redump });
+        var run = await _sorter.ExecuteAsync(config, isDryRun: true);
+
+        var releases = run.Items.Where(i => i.DisplayName.StartsWith("Moon Run")).GroupBy(i => i.DisplayName.Contains("USA"));
+        Assert.All(releases, r => Assert.Single(r.Select(i => i.Status).Distinct()));
+        Assert.Single(releases, r => r.First().Status == FileStatus.Valid);
     }
 
     [Fact]
