@@ -41,6 +41,7 @@ public sealed class RomIdentifier(IChecksumService checksums, ICrcCacheService c
         }
 
         MarkDuplicates(items);
+        if (catalog is not null) CheckSets(items, catalog);
         foreach (var zip in items.Where(i => i.ArchiveMember is not null).GroupBy(i => i.SourcePath))
             foreach (var item in zip)
                 item.RelatedItems = zip.Where(s => s != item).ToList();
@@ -110,7 +111,56 @@ public sealed class RomIdentifier(IChecksumService checksums, ICrcCacheService c
             item.StatusReason = LocalizedMessage.Verbatim(ex.Message);
         }
         item.Parsed = parser.Parse(item.DisplayName, RomNameParser.ConventionFor(config, catalog), game, path, entry.FileSize);
+        // A MAME set's zip stands for the whole archive; its members are identified with it.
+        if (entry.ArchiveMember is null && entry.RelatedEntries.Count > 0)
+        {
+            item.IsWholeArchive = true;
+            foreach (var member in entry.RelatedEntries)
+                item.RelatedItems.Add(await IdentifyOneAsync(member, config, catalog, damage, ct).ConfigureAwait(false));
+        }
         return item;
+    }
+
+    /// <summary>
+    /// The set check: each set's zip against its DAT game, by its members' CRC and size, the sets of
+    /// its romof chain (parent, BIOS) scanned beside it, the scanned CHDs and device sets.
+    /// </summary>
+    private static void CheckSets(ProcessItem[] items, DatCatalog catalog)
+    {
+        var sets = new Dictionary<string, ProcessItem>(StringComparer.OrdinalIgnoreCase);
+        foreach (var set in items.Where(i => i.IsWholeArchive && i.DatGameName is not null)) sets.TryAdd(set.DatGameName!, set);
+        static bool Holds(ProcessItem? set, DatRomEntry rom) => set is not null
+            && set.RelatedItems.Any(m => m.FileSize == rom.Size && m.Crc32.Equals(rom.Crc, StringComparison.OrdinalIgnoreCase));
+        // A disk is there when a scanned CHD matches it as the run matches CHDs: by SHA1, else by name.
+        bool HasDisk(DatRomEntry disk) => items.Any(c => c.Chd is { } chd
+            && (disk.Sha1 is not null && (disk.Sha1.Equals(chd.Sha1, StringComparison.OrdinalIgnoreCase) || disk.Sha1.Equals(chd.RawSha1, StringComparison.OrdinalIgnoreCase))
+                || c.IsIdentifiedByName && Path.GetFileNameWithoutExtension(c.SourcePath).Equals(disk.Name, StringComparison.OrdinalIgnoreCase)));
+        foreach (var item in items.Where(i => i.IsWholeArchive && i.DatGameName is not null))
+        {
+            var game = catalog.FindGame(item.DatGameName!)!;
+            var chain = new List<DatGame>();
+            for (var g = game.RomOf is { } of ? catalog.FindGame(of) : null; g is not null && !chain.Contains(g); g = g.RomOf is { } next ? catalog.FindGame(next) : null)
+                chain.Add(g);
+            var bios = chain.FirstOrDefault(g => g.IsBios);
+            var roms = game.Roms.Where(r => r.Status != DatRomStatus.NoDump).ToLookup(r => r.IsDisk);
+            var lacking = roms[false].Where(r => !Holds(item, r)).ToList();
+            // A merged ROM the zip lacks is looked for in the sets it merges from.
+            var missing = lacking.Count(r => r.Merge is null || !chain.Any(g => Holds(sets.GetValueOrDefault(g.Name), r)));
+            // A split clone lacks merged ROMs that its BIOS does not list: they come from its parent.
+            var fromParent = game.CloneOf is not null && lacking.Any(r => r.Merge is not null
+                && bios?.Roms.Any(b => b.Size == r.Size && b.Crc.Equals(r.Crc, StringComparison.OrdinalIgnoreCase)) != true);
+            var devices = game.DeviceRefs.Where(d => catalog.FindGame(d) is { IsDevice: true, Roms.Count: > 0 }).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            item.MameSet = new MameSetInfo(game.Name, missing, roms[true].Count(d => !HasDisk(d)),
+                item.RelatedItems.Count(m => !roms[false].Any(r => r.Size == m.FileSize && r.Crc.Equals(m.Crc32, StringComparison.OrdinalIgnoreCase))),
+                fromParent ? game.CloneOf : null)
+            {
+                RequiresBios = bios is not null,
+                BiosSet = bios?.Name,
+                RequiredSets = devices,
+                MissingDevices = devices.Where(d => !sets.ContainsKey(d)).ToList(),
+                SoftwareList = game.SoftwareList,
+            };
+        }
     }
 
     /// <summary>Sets the item's DAT game, name flag or Unmatched status; no catalog leaves it Valid.</summary>

@@ -8,16 +8,18 @@ public sealed class RomScanner(IChecksumService checksums, ICrcCacheService cach
 {
     /// <summary>
     /// Every file under SourceDir (and the .chd files under ChdDir), zip members expanded, in path order.
+    /// In a MAME run a set's zip (named after a DAT game) stays one entry, its members as RelatedEntries.
     /// A run starts here, so this loads the checksum caches; <see cref="RomIdentifier"/> saves them.
     /// </summary>
-    public async Task<IReadOnlyList<ScanEntry>> ScanAsync(SortConfig config, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<ScanEntry>> ScanAsync(SortConfig config, DatCatalog? catalog = null, CancellationToken cancellationToken = default)
     {
         await cache.LoadAsync(cancellationToken).ConfigureAwait(false);
-        return await Task.Run(() => Scan(config, cancellationToken), cancellationToken).ConfigureAwait(false);
+        return await Task.Run(() => Scan(config, catalog, cancellationToken), cancellationToken).ConfigureAwait(false);
     }
 
-    private List<ScanEntry> Scan(SortConfig config, CancellationToken cancellationToken)
+    private List<ScanEntry> Scan(SortConfig config, DatCatalog? catalog, CancellationToken cancellationToken)
     {
+        var mame = catalog is not null && RomNameParser.ConventionFor(config, catalog) is NamingConvention.Mame or NamingConvention.MameSoftwareList;
         // Unreadable folders are skipped; hidden files are kept.
         var options = new EnumerationOptions { RecurseSubdirectories = config.Recursive, AttributesToSkip = 0 };
         var paths = new SortedSet<string>(
@@ -31,7 +33,9 @@ public sealed class RomScanner(IChecksumService checksums, ICrcCacheService cach
         foreach (var path in paths)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var members = config.ScanArchives && path.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
+            var zip = path.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
+            var isSet = zip && mame && catalog!.FindGame(Path.GetFileNameWithoutExtension(path)) is not null;
+            var members = zip && (config.ScanArchives || isSet)
                 ? cache.Headers.GetArchiveMembers(path, checksums)
                 : [];
             if (members.Count == 0)
@@ -42,6 +46,11 @@ public sealed class RomScanner(IChecksumService checksums, ICrcCacheService cach
             }
             var inZip = members.Select(m => new ScanEntry(path, m.Size, $"{path}/{m.MemberName}", m.MemberName,
                 string.IsNullOrEmpty(m.Crc32) ? null : m.Crc32)).ToList();
+            if (isSet)
+            {
+                entries.Add(new ScanEntry(path, new FileInfo(path).Length, RelatedEntries: inZip));
+                continue;
+            }
             entries.AddRange(inZip.Select(e => e with { RelatedEntries = inZip.Where(s => !ReferenceEquals(s, e)).ToList() }));
         }
         return entries;

@@ -73,7 +73,7 @@ public sealed partial class SortProcessorService(
             var (categories, ratings) = LoadMameFiles(config);
 
             progress?.Report(new SortProgress(0, 0, 0, 0, 0, LocalizedMessage.Create("sort.phase_scan")));
-            var entries = await scanner.ScanAsync(config, cancellationToken).ConfigureAwait(false);
+            var entries = await scanner.ScanAsync(config, catalog, cancellationToken).ConfigureAwait(false);
             Log(LogLevel.Info, "sort.scanned", ("count", entries.Count), ("path", config.SourceDir));
 
             var totalBytes = entries.Sum(e => e.FileSize);
@@ -280,14 +280,15 @@ public sealed partial class SortProcessorService(
         foreach (var g in catalog.Games) games.TryAdd(g.Name, g);
         var byHash = new HashSet<DatRomEntry>(ReferenceEqualityComparer.Instance);
         var byName = new HashSet<DatRomEntry>(ReferenceEqualityComparer.Instance);
-        foreach (var i in items)
+        // A set's zip counts by its members, as member items do.
+        foreach (var i in items.SelectMany(i => i.IsWholeArchive ? i.RelatedItems : [i]))
         {
             if (i.DatGameName is null || i.Status == FileStatus.Error || !games.TryGetValue(i.DatGameName, out var game)) continue;
             var rom = game.Roms.FirstOrDefault(r => i.Crc32.Length > 0 && r.Crc.Equals(i.Crc32, StringComparison.OrdinalIgnoreCase) && r.Size == i.FileSize)
                 ?? game.Roms.FirstOrDefault(r => i.Sha1 is not null && i.Sha1.Equals(r.Sha1, StringComparison.OrdinalIgnoreCase))
                 ?? game.Roms.FirstOrDefault(r => r.Name.Equals(i.DisplayName, StringComparison.OrdinalIgnoreCase));
             if (rom is not null) (i.IsIdentifiedByName ? byName : byHash).Add(rom);
-            // A file known by its game's name (a MAME set's zip, a CHD) stands for that game's ROMs (or disks).
+            // A file known by its game's name (a zip read whole, a CHD) stands for that game's ROMs (or disks).
             else if (i.IsIdentifiedByName) byName.UnionWith(game.Roms.Where(r => r.IsDisk == (i.Chd is not null)));
             // A file matched by hash proves every DAT ROM of that hash present, whatever its status
             // (a ROM that a clone shares with its parent is in both games).

@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using System.Text;
 using RomSieve.App;
 using RomSieve.App.ViewModels;
 using RomSieve.Core.Models;
@@ -104,6 +106,40 @@ public sealed class PreviewTests : IDisposable
         Assert.False(File.Exists(Path.Combine(Src, "Alpha (1990)(Acme).adf")));
         Assert.True(File.Exists(Path.Combine(Src, "Beta (1991)(Zeta).adf")));
         Assert.Single(Directory.GetFiles(Dst, "*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task ASplitCloneNeedsItsParentAndABiosGameItsBiosAndAPartialSortOfTheCloneTakesTheParentAlong()
+    {
+        // Each set: its attributes, the ROMs its zip holds, and the ROMs it merges from the set it is romof.
+        (string Name, string Attrs, string[] Roms, string[] Merged)[] sets =
+            [("pacman", "", ["pacman.6e", "pacman.6f"], []), ("puckman", " cloneof=\"pacman\" romof=\"pacman\"", ["pm1.6e"], ["pacman.6f"]),
+             ("neogeo", " isbios=\"yes\"", ["sp-s2.sp1"], []), ("mslug", " romof=\"neogeo\"", ["201-p1.p1"], ["sp-s2.sp1"])];
+        Directory.CreateDirectory(Src);
+        var crcs = new Dictionary<string, uint>();
+        foreach (var set in sets)
+        {
+            using (var zip = ZipFile.Open(Path.Combine(Src, set.Name + ".zip"), ZipArchiveMode.Create))
+                foreach (var rom in set.Roms)
+                    using (var entry = zip.CreateEntry(rom).Open()) entry.Write(Encoding.ASCII.GetBytes(rom));
+            using var read = ZipFile.OpenRead(Path.Combine(Src, set.Name + ".zip"));
+            foreach (var entry in read.Entries) crcs[entry.Name] = entry.Crc32;
+        }
+        string Rom(string r, string merge = "") => $"<rom name=\"{r}\"{merge} size=\"{r.Length}\" crc=\"{crcs[r]:x8}\"/>";
+        File.WriteAllText(Path.Combine(_dir, "mame.xml"), "<mame>" + string.Concat(sets.Select(m => $"<machine name=\"{m.Name}\"{m.Attrs}><description>{m.Name}</description>"
+            + string.Concat(m.Roms.Select(r => Rom(r))) + string.Concat(m.Merged.Select(r => Rom(r, $" merge=\"{r}\""))) + "</machine>")) + "</mame>");
+        var vm = Create();
+        (vm.Directories.DatFile, vm.Settings.NamingConvention) = (Path.Combine(_dir, "mame.xml"), NamingConvention.Auto);
+        await vm.Execution.PreviewCommand.ExecuteAsync(null);
+
+        var files = vm.PreviewTable.Groups.SelectMany(g => g.Files).ToDictionary(f => Path.GetFileNameWithoutExtension(f.Item.SourcePath));
+        Assert.Equal(("pacman", 0), (files["puckman"].Item.MameSet!.RequiredSet, files["puckman"].Item.MameSet!.MissingRoms));
+        Assert.Equal((true, "neogeo", null), (files["mslug"].Item.MameSet!.RequiresBios, files["mslug"].Item.MameSet!.BiosSet, files["mslug"].Item.MameSet!.RequiredSet));
+        files["puckman"].IsSortChecked = true;
+        vm.PartialSort.ToggleSortSelectionCommand.Execute(files["puckman"]);
+        var required = Assert.Single(vm.PartialSort.BuildRequest()!.Selection.Units, u => u.IsRequiredSet);
+        Assert.Equal("pacman", required.Label);
+        Assert.Equal([files["pacman"].Key], required.ExpectedItemKeys!);
     }
 
     [Fact]

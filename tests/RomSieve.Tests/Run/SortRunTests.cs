@@ -202,13 +202,25 @@ public sealed class SortRunTests : IDisposable
     }
 
     [Fact]
-    public async Task AShareOfTheParentMarkedDuplicateStillCountsInTheCloneAudit()
+    public async Task ASetZipLackingARomHasItMissingWhileARomTheCloneSharesWithItsParentIsPresentForBoth()
     {
         var config = Config(dat: WriteMameSets());
         (config.SourceDir, config.NamingConvention) = (Path.Combine(_root, "mame"), NamingConvention.Mame);
+        using (var zip = ZipFile.Open(Path.Combine(_root, "mame", "pacman.zip"), ZipArchiveMode.Update)) zip.GetEntry("pacman.6e")!.Delete();
         var run = await _sorter.ExecuteAsync(config, isDryRun: true);
-        Assert.Contains(run.Items, i => i.Status == FileStatus.Duplicate);
-        Assert.Empty(run.MissingRoms);
+        Assert.Equal(("pacman", "pacman.6e"), (run.MissingRoms.Single().GameName, run.MissingRoms.Single().Name));
+        Assert.Equal(1, run.Items.Single(i => i.DatGameName == "pacman").MameSet!.MissingRoms);
+    }
+
+    [Fact]
+    public async Task ACopyRunWritesEachMameSetsZipWhole()
+    {
+        var config = Config(dat: WriteMameSets());
+        (config.SourceDir, config.NamingConvention, config.Pattern) = (Path.Combine(_root, "mame"), NamingConvention.Auto, "{publisher}/{title}/");
+        var run = await _sorter.ExecuteAsync(config, isDryRun: false);
+        foreach (var (set, title) in new[] { ("pacman", "Pac-Man"), ("puckman", "Puck Man") })
+            Assert.Equal(File.ReadAllBytes(Path.Combine(_root, "mame", set + ".zip")), File.ReadAllBytes(Path.Combine(_dst, "Namco", title, set + ".zip")));
+        Assert.Equal(3, run.Items.Count);
     }
 
     [Fact]
