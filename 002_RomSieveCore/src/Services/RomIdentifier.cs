@@ -127,15 +127,18 @@ public sealed class RomIdentifier(IChecksumService checksums, ICrcCacheService c
     /// </summary>
     private static void CheckSets(ProcessItem[] items, DatCatalog catalog)
     {
+        var setZips = items.Where(i => i.IsWholeArchive && i.DatGameName is not null).ToList();
         var sets = new Dictionary<string, ProcessItem>(StringComparer.OrdinalIgnoreCase);
-        foreach (var set in items.Where(i => i.IsWholeArchive && i.DatGameName is not null)) sets.TryAdd(set.DatGameName!, set);
-        static bool Holds(ProcessItem? set, DatRomEntry rom) => set is not null
-            && set.RelatedItems.Any(m => m.FileSize == rom.Size && m.Crc32.Equals(rom.Crc, StringComparison.OrdinalIgnoreCase));
+        foreach (var set in setZips) sets.TryAdd(set.DatGameName!, set);
+        var chds = items.Where(i => i.Chd is not null).ToList();
+        static bool IsRom(ProcessItem member, DatRomEntry rom) =>
+            member.FileSize == rom.Size && member.Crc32.Equals(rom.Crc, StringComparison.OrdinalIgnoreCase);
+        static bool Holds(ProcessItem? set, DatRomEntry rom) => set is not null && set.RelatedItems.Any(m => IsRom(m, rom));
         // A disk is there when a scanned CHD matches it as the run matches CHDs: by SHA1, else by name.
-        bool HasDisk(DatRomEntry disk) => items.Any(c => c.Chd is { } chd
+        bool HasDisk(DatRomEntry disk) => chds.Any(c => c.Chd is { } chd
             && (disk.Sha1 is not null && (disk.Sha1.Equals(chd.Sha1, StringComparison.OrdinalIgnoreCase) || disk.Sha1.Equals(chd.RawSha1, StringComparison.OrdinalIgnoreCase))
                 || c.IsIdentifiedByName && Path.GetFileNameWithoutExtension(c.SourcePath).Equals(disk.Name, StringComparison.OrdinalIgnoreCase)));
-        foreach (var item in items.Where(i => i.IsWholeArchive && i.DatGameName is not null))
+        foreach (var item in setZips)
         {
             var game = catalog.FindGame(item.DatGameName!)!;
             var chain = new List<DatGame>();
@@ -151,7 +154,7 @@ public sealed class RomIdentifier(IChecksumService checksums, ICrcCacheService c
                 && bios?.Roms.Any(b => b.Size == r.Size && b.Crc.Equals(r.Crc, StringComparison.OrdinalIgnoreCase)) != true);
             var devices = game.DeviceRefs.Where(d => catalog.FindGame(d) is { IsDevice: true, Roms.Count: > 0 }).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             item.MameSet = new MameSetInfo(game.Name, missing, roms[true].Count(d => !HasDisk(d)),
-                item.RelatedItems.Count(m => !roms[false].Any(r => r.Size == m.FileSize && r.Crc.Equals(m.Crc32, StringComparison.OrdinalIgnoreCase))),
+                item.RelatedItems.Count(m => !roms[false].Any(r => IsRom(m, r))),
                 fromParent ? game.CloneOf : null)
             {
                 RequiresBios = bios is not null,
