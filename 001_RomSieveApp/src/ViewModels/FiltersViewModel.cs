@@ -214,6 +214,7 @@ public sealed class FiltersViewModel : ViewModelBase
     public void ShowMameDat(MameDatSummary? summary)
     {
         _mameDat = summary;
+        OnPropertyChanged(nameof(IsMechanicalNoneKeptShown));
         OnPropertyChanged(nameof(EmulationWarningText));
         OnPropertyChanged(nameof(EmulationWarningTooltip));
         OnPropertyChanged(nameof(HasEmulationWarning));
@@ -472,10 +473,12 @@ public sealed class FiltersViewModel : ViewModelBase
 
     private void OnSectionPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        // Shown-options notifications fire only for the section currently on screen; edits to the
-        // hidden section do not change what is bound.
+        // Shown-options notifications fire only for the section currently on screen; of the hidden
+        // section, only the options that always read it change what is bound.
         if (ReferenceEquals(sender, IsTosecShown ? Tosec : NoIntro))
             NotifyShownOptionsChanged();
+        if (sender == Tosec)
+            OnPropertyChanged(nameof(KeepPublicDomain));
         // The MAME flags always live on NoIntro, so they are refreshed even while the TOSEC tab is
         // shown.
         if (sender == NoIntro)
@@ -497,6 +500,9 @@ public sealed class FiltersViewModel : ViewModelBase
             OnPropertyChanged(nameof(HasEmulationWarning));
             OnPropertyChanged(nameof(KeepMameUnemulatedSound));
             OnPropertyChanged(nameof(KeepMameAlternateSets));
+            OnPropertyChanged(nameof(KeepPirate));
+            OnPropertyChanged(nameof(KeepUnlicensed));
+            OnPropertyChanged(nameof(KeepRereleases));
         }
     }
 

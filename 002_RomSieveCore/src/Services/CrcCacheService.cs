@@ -132,6 +132,9 @@ public sealed class CrcCacheService : ICrcCacheService
             var dir = Path.GetDirectoryName(CachePath);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
 
+            // Cleared before the snapshot, so an entry stored while it is written marks the cache
+            // dirty again and is saved by the next call.
+            _dirty = false;
             // Ordinal key order keeps the saved file stable between saves.
             var dict = _data.OrderBy(kvp => kvp.Key, StringComparer.Ordinal)
                             .ToDictionary(kvp => kvp.Key, kvp => (object[])(kvp.Value.Sha1 == null
@@ -141,11 +144,11 @@ public sealed class CrcCacheService : ICrcCacheService
             var json = JsonSerializer.Serialize(dict, JsonOptions);
             await AtomicFile.WriteAllTextAsync(CachePath, json, new UTF8Encoding(false), cancellationToken)
                             .ConfigureAwait(false);
-            // Cleared only after the write succeeds, so a failed save is retried on the next call.
-            _dirty = false;
         }
         catch
         {
+            // A failed save is retried on the next call.
+            _dirty = true;
             // disk issue shouldn't kill the app
         }
     }

@@ -45,6 +45,21 @@ public sealed class Step1Tests : IDisposable
     }
 
     [Fact]
+    public void EditsToTheHiddenSectionRefreshTheOptionsThatAlwaysReadIt()
+    {
+        var filters = Create().Filters;
+        List<string?> changed = [];
+        filters.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        filters.IsTosecShown = true;
+        filters.NoIntro.ExcludePirate = !filters.NoIntro.ExcludePirate;
+        Assert.Contains(nameof(FiltersViewModel.KeepPirate), changed);
+        filters.IsNoIntroShown = true;
+        changed.Clear();
+        filters.Tosec.ExcludeFreePd = !filters.Tosec.ExcludeFreePd;
+        Assert.Contains(nameof(FiltersViewModel.KeepPublicDomain), changed);
+    }
+
+    [Fact]
     public void UncheckingBothOrientationsKeepsEither()
     {
         var cabinet = Create().Filters.Cabinet;
