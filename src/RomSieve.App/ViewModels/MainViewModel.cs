@@ -73,7 +73,7 @@ public sealed partial class MainViewModel : ViewModelBase
         PreviewTable = new PreviewTableViewModel(this);
         PartialSort = new PartialSortViewModel(this);
         RelatedGroups = new RelatedGroupsViewModel();
-        // The window listens for the sort names on this object only (MainWindow.xaml.cs).
+        // The window listens for the sort names on this object only (MainWindow.axaml.cs).
         PreviewTable.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName is nameof(PreviewTableViewModel.CurrentSortColumn) or nameof(PreviewTableViewModel.IsSortAscending))

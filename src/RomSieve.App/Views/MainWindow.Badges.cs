@@ -56,7 +56,7 @@ public partial class MainWindow : Window
             CornerRadius = new CornerRadius(3, 3, 3, 3)
         };
         nameScope.Register("ForcedBadge", forcedBadge);
-        // The forced badge only shows while the bound IsForced value is true.
+        // The forced badge only shows while the bound IsForcedWinner value is true.
         forcedBadge.Bind(Visual.IsVisibleProperty, new Binding("IsForcedWinner"));
         forcedBadge.Bind(Border.BackgroundProperty, new DynamicResourceExtension("ForcedBadgeBackgroundBrush"));
         var forcedText = new TextBlock
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
             CornerRadius = new CornerRadius(3, 3, 3, 3)
         };
         nameScope.Register("RequiredBadge", requiredBadge);
-        // The required badge only shows while IsRequired is true. Its tooltip comes from the
+        // The required badge only shows while IsRequiredSet is true. Its tooltip comes from the
         // window's localization, like its text.
         requiredBadge.Bind(Visual.IsVisibleProperty, new Binding("IsRequiredSet"));
         requiredBadge.Bind(Border.BackgroundProperty, new DynamicResourceExtension("RequiredBadgeBackgroundBrush"));
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The path runs through the enclosing Window's DataContext rather than the badge's own,
-    /// because the badge DataContext holds Status, IsForced and IsRequired, not the Localization
+    /// because the badge DataContext holds Status, IsForcedWinner and IsRequiredSet, not the Localization
     /// object. Until the panel is attached to a Window, this binding has no source.
     /// </summary>
     private static Binding WindowLocalizationBinding(string path) => new Binding("DataContext.UiStrings[" + path + "]")

@@ -13,7 +13,7 @@ public partial class MainWindow : Window {
         /// Builds one option entry; both bindings read from the checkbox's DataContext, so each
         /// item needs Label and IsKept (SelectOptionItem).
         /// </summary>
-        public static object BuildCheckBoxContent(IServiceProvider provider) {
+        public static CheckBox BuildOptionCheckBox() {
             var checkBox = new CheckBox {
                 FontSize = 11,
                 Margin = new Thickness(0, 2, 0, 2)
@@ -24,14 +24,14 @@ public partial class MainWindow : Window {
             return checkBox;
         }
 
-        public static object BuildHorizontalWrapPanel(IServiceProvider provider) {
+        public static WrapPanel BuildPriorityWrapPanel() {
             var panel = new WrapPanel();
             // Template priority outranks style setters, while a local value set later still wins.
             panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
             return panel;
         }
 
-        public static object BuildHorizontalWrapPanelSecond(IServiceProvider provider) {
+        public static WrapPanel BuildOptionWrapPanel() {
             var panel = new WrapPanel();
             panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
             return panel;

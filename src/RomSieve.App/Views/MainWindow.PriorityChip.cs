@@ -19,7 +19,7 @@ public partial class MainWindow : Window
         /// Builds the chip for one priority entry. Bindings given only a plain path resolve against
         /// the entry set as the chip's DataContext.
         /// </summary>
-        public static object BuildView(IServiceProvider serviceProvider)
+        public static Border BuildPriorityChip()
         {
             var chip = new Border();
             chip.Classes.Add(PriorityChipClass);

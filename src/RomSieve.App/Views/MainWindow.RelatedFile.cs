@@ -17,7 +17,7 @@ public partial class MainWindow : Window
         /// lines. No binding sets a source, so all resolve against the DataContext the panel
         /// inherits.
         /// </summary>
-        public static object BuildContent(IServiceProvider serviceProvider)
+        public static StackPanel BuildRelatedFileBlock()
         {
             var panel = new StackPanel
             {

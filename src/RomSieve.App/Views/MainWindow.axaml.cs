@@ -60,7 +60,7 @@ public partial class MainWindow : Window
             dialogService ?? new AvaloniaDialogService(() => this), configFilePath, localization: localization);
         // Handlers are wired before DataContext is set, so the first OnDataContextChanged already
         // finds the log list.
-        WireDoubleClickAndCloseEvents();
+        WireControlEvents();
         DataContext = _initialViewModel;
     }
 
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
 
     private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
 
-    private void WireDoubleClickAndCloseEvents()
+    private void WireControlEvents()
     {
         _logViewerList = this.FindControl<ListBox>("LogViewerList");
         if (_logViewerList is not null)
@@ -156,9 +156,9 @@ public partial class MainWindow : Window
         var tablePreview = this.FindControl<DataGrid>("TablePreview");
         if (tablePreview is not null)
         {
-            // Shows column 10 in fourth position only; Columns keeps its order, so sort indices
+            // Moves only the display position of column 10; Columns keeps its order, so sort indices
             // from Columns.IndexOf still use the declared positions.
-            tablePreview.Columns[10].DisplayIndex = 4;
+            tablePreview.Columns[10].DisplayIndex = RelatedColumnDisplayIndex;
             // The badge panel is the status column's cell.
             ((DataGridTemplateColumn)tablePreview.Columns[1]).CellTemplate = new FuncDataTemplate<PreviewRowViewModel>((_, _) => BuildBadgePanel());
             // Tunnel: the grid's own ContextMenu opens on the bubble, after the row is selected here.
@@ -167,10 +167,10 @@ public partial class MainWindow : Window
             // Posted at Loaded priority because the column headers exist as visual descendants
             // only after layout.
             tablePreview.TemplateApplied += (_, _) => Dispatcher.UIThread.Post(UpdatePreviewSortIndicators, DispatcherPriority.Loaded);
-            ((Interactive)tablePreview).AddHandler(KeyDownEvent, OnTablePreviewKeyDown, RoutingStrategies.Tunnel, handledEventsToo: false);
+            tablePreview.AddHandler(KeyDownEvent, OnTablePreviewKeyDown, RoutingStrategies.Tunnel, handledEventsToo: false);
             // The MVVM layer holds the rows, so the selected ones are pushed to it.
             tablePreview.SelectionChanged += (_, _) => ViewModel.PartialSort.SetGridSelection(tablePreview.SelectedItems.OfType<PreviewRowViewModel>());
-            ((Interactive)tablePreview).AddHandler(PointerWheelChangedEvent, OnTablePreviewPointerWheelChanged, RoutingStrategies.Tunnel, handledEventsToo: true);
+            tablePreview.AddHandler(PointerWheelChangedEvent, OnTablePreviewPointerWheelChanged, RoutingStrategies.Tunnel, handledEventsToo: true);
             if (tablePreview.ContextMenu is { } contextMenu)
             {
                 contextMenu.DataContext = ViewModel;
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
         if (this.FindControl<ItemsControl>("RelatedFilesList") is { } relatedFiles)
         {
             // The related-file block is the related list's item template.
-            relatedFiles.ItemTemplate = new FuncDataTemplate<RelatedFileViewModel>((_, _) => (Control)MainWindowContentBuilders.BuildContent(null!));
+            relatedFiles.ItemTemplate = new FuncDataTemplate<RelatedFileViewModel>((_, _) => MainWindowContentBuilders.BuildRelatedFileBlock());
         }
 
         var editPattern = this.FindControl<TextBox>("EditPattern");
@@ -222,23 +222,23 @@ public partial class MainWindow : Window
     /// </summary>
     private void WireStep1Lists()
     {
-        var chip = new FuncDataTemplate<PriorityItemViewModel>((_, _) => (Control)MainWindowContentBuilders.BuildView(null!));
+        var chip = new FuncDataTemplate<PriorityItemViewModel>((_, _) => MainWindowContentBuilders.BuildPriorityChip());
         foreach (var name in new[] { "ListPriorityLanguages", "ListPriorityCountries" })
         {
             if (this.FindControl<ItemsControl>(name) is { } list)
             {
                 list.ItemTemplate = chip;
-                list.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)MainWindowContentBuilders.BuildHorizontalWrapPanel(null!));
+                list.ItemsPanel = new FuncTemplate<Panel?>(() => MainWindowContentBuilders.BuildPriorityWrapPanel());
             }
         }
 
-        var option = new FuncDataTemplate<SelectOptionItem<string>>((_, _) => (Control)MainWindowContentBuilders.BuildCheckBoxContent(null!));
+        var option = new FuncDataTemplate<SelectOptionItem<string>>((_, _) => MainWindowContentBuilders.BuildOptionCheckBox());
         foreach (var name in new[] { "ListMameCabinet", "ListMameCategories", "ListMameRatings" })
         {
             if (this.FindControl<ItemsControl>(name) is { } list)
             {
                 list.ItemTemplate = option;
-                list.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)MainWindowContentBuilders.BuildHorizontalWrapPanelSecond(null!));
+                list.ItemsPanel = new FuncTemplate<Panel?>(() => MainWindowContentBuilders.BuildOptionWrapPanel());
             }
         }
 
@@ -386,11 +386,11 @@ public partial class MainWindow : Window
         if (ToolTip.GetServiceEnabled(grid))
         {
             ToolTip.SetServiceEnabled(grid, false);
-            foreach (Control combatant in grid.GetVisualDescendants().OfType<Control>())
+            foreach (Control control in grid.GetVisualDescendants().OfType<Control>())
             {
-                if (ToolTip.GetIsOpen(combatant))
+                if (ToolTip.GetIsOpen(control))
                 {
-                    ToolTip.SetIsOpen(combatant, false);
+                    ToolTip.SetIsOpen(control, false);
                 }
             }
         }
@@ -504,9 +504,9 @@ public partial class MainWindow : Window
             return;
         }
         Point moved = e.GetPosition(this) - _pressedChipPoint;
-        // Movements under 4 pixels on both axes count as a click, so pressing a chip to focus it
-        // does not start a drag.
-        if (Math.Abs(moved.X) < 4 && Math.Abs(moved.Y) < 4)
+        // Movements under the drag threshold on both axes count as a click, so pressing a chip to
+        // focus it does not start a drag.
+        if (Math.Abs(moved.X) < PriorityChipDragThreshold && Math.Abs(moved.Y) < PriorityChipDragThreshold)
         {
             return;
         }
