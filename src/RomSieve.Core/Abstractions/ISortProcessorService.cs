@@ -3,7 +3,7 @@ using RomSieve.Core.Models;
 namespace RomSieve.Core.Abstractions;
 
 /// <summary>
-/// Núcleo operacional: varredura, depuração, melhor candidato, montagem de caminho e planejamento de operações.
+/// Operational core: scanning, cleanup, best candidate, path building and operation planning.
 /// </summary>
 public interface ISortProcessorService
 {
@@ -58,7 +58,7 @@ public interface ISortProcessorService
         ProcessStats? baseStats = null);
 
     /// <summary>
-    /// Classifica o diretório de destino antes da limpeza de origem (<see cref="DestinationState"/>).
+    /// Classifies the destination folder before the source cleanup (<see cref="DestinationState"/>).
     /// </summary>
     DestinationState InspectDestination(string? path);
 
@@ -80,7 +80,7 @@ public interface ISortProcessorService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Lista de resgate por jogo ausente em CSV/TXT a partir das entradas <see cref="DatRomEntry"/>.
+    /// Rescue list per missing game in CSV/TXT from the <see cref="DatRomEntry"/> entries.
     /// </summary>
     Task ExportMissListToCsvAsync(
         IEnumerable<DatRomEntry> missingRoms,
@@ -98,7 +98,7 @@ public interface ISortProcessorService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Gera um catálogo mínimo <see cref="DatCatalog"/> apenas com as entradas ausentes.
+    /// Builds a minimal <see cref="DatCatalog"/> holding only the missing entries.
     /// </summary>
     Task<DatCatalog> ExportFixDatAsync(
         IEnumerable<DatRomEntry> missingRoms,
@@ -107,8 +107,8 @@ public interface ISortProcessorService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Exportação DAT unificada: Logiqx XML ou ClrMamePro, a partir de itens
-    /// processados ou do catálogo em memória.
+    /// Unified DAT export: Logiqx XML or ClrMamePro, from processed items or from the catalog in
+    /// memory.
     /// </summary>
     Task<DatCatalog?> ExportDatAsync(
         IEnumerable<ProcessItem> items,
@@ -121,7 +121,7 @@ public interface ISortProcessorService
         IProgress<(int Current, int Total, string CurrentRom)>? progress = null,
         CancellationToken cancellationToken = default);
 
-    /// <summary>Exportador Logiqx XML explícito.</summary>
+    /// <summary>Explicit Logiqx XML exporter.</summary>
     Task<DatCatalog?> ExportDatToXmlAsync(
         IEnumerable<ProcessItem> items,
         string outputPath,
@@ -132,7 +132,7 @@ public interface ISortProcessorService
         IProgress<(int Current, int Total, string CurrentRom)>? progress = null,
         CancellationToken cancellationToken = default);
 
-    /// <summary>Exportador ClrMamePro DAT explícito.</summary>
+    /// <summary>Explicit ClrMamePro DAT exporter.</summary>
     Task<DatCatalog?> ExportDatToClrMameProAsync(
         IEnumerable<ProcessItem> items,
         string outputPath,

@@ -6,7 +6,7 @@ namespace RomSieve.Core.Abstractions;
 public interface IUpdateCheckService
 {
     /// <summary>
-    /// Consulta a release mais recente do projeto.
+    /// Asks for the project's latest release.
     /// </summary>
     Task<UpdateCheckResult> CheckForUpdatesAsync(string? currentVersion = null, CancellationToken cancellationToken = default);
 }

@@ -1,25 +1,25 @@
 namespace RomSieve.Core.Models;
 
 /// <summary>
-/// Chipsets de Amiga exigidos por uma release.
+/// Amiga chipsets a release requires.
 /// </summary>
 public enum AmigaChipset
 {
-    /// <summary>Release sem requisito de chipset marcado.</summary>
+    /// <summary>Release with no chipset requirement marked.</summary>
     Unmarked,
 
-    /// <summary>Requer Original (OCS).</summary>
+    /// <summary>Requires Original (OCS).</summary>
     Ocs,
 
-    /// <summary>Requer Enhanced (ECS).</summary>
+    /// <summary>Requires Enhanced (ECS).</summary>
     Ecs,
 
-    /// <summary>Requer AGA.</summary>
+    /// <summary>Requires AGA.</summary>
     Aga,
 
-    /// <summary>Requer Original e Advanced-Graphics.</summary>
+    /// <summary>Requires Original and Advanced-Graphics.</summary>
     OcsAga,
 
-    /// <summary>Requer Enhanced e Advanced-Graphics.</summary>
+    /// <summary>Requires Enhanced and Advanced-Graphics.</summary>
     EcsAga
 }

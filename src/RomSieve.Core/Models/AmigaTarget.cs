@@ -1,11 +1,11 @@
 namespace RomSieve.Core.Models;
 
 /// <summary>
-/// Alvo de chipset de Amiga selecionado por um usuário em preferências <see cref="SortConfig"/>.
+/// Amiga chipset target a user selects in the <see cref="SortConfig"/> preferences.
 /// </summary>
 public enum AmigaTarget
 {
-    /// <summary>Qualquer chipset de Amiga.</summary>
+    /// <summary>Any Amiga chipset.</summary>
     Any,
     /// <summary>
     /// Each target is a single chipset. There are no combined values like OcsAga or EcsAga from

@@ -1,8 +1,8 @@
 namespace RomSieve.Core.Models;
 
 /// <summary>
-/// Categoria de mídia de uma imagem CHD: <c>GdRom</c> é GD-ROM, <c>Dvd</c> é DVD-ROM, <c>Cd</c>
-/// é CD-ROM ou áudio CD; <see cref="Unknown"/> serve para mídia não identificada.
+/// Media kind of a CHD image: <c>GdRom</c> is GD-ROM, <c>Dvd</c> is DVD-ROM, <c>Cd</c>
+/// is CD-ROM or audio CD; <see cref="Unknown"/> stands for unidentified media.
 /// </summary>
 public enum ChdMediaKind
 {
@@ -13,6 +13,6 @@ public enum ChdMediaKind
     Cd,
     GdRom,
     Dvd,
-    /// <summary>Imagem de disco rígido.</summary>
+    /// <summary>Hard disk image.</summary>
     HardDisk
 }

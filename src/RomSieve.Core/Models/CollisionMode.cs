@@ -6,30 +6,30 @@ namespace RomSieve.Core.Models;
 /// </summary>
 public enum CollisionMode
 {
-    /// <summary>Ignora o item com alvo já existente ou reservado.</summary>
+    /// <summary>Skips the item whose target already exists or is reserved.</summary>
     Skip,
 
-    /// <summary>Sobrescreve o alvo existente.</summary>
+    /// <summary>Overwrites the existing target.</summary>
     Overwrite,
 
-    /// <summary>Acrescenta sufixos incrementais ao nome.</summary>
+    /// <summary>Appends increasing suffixes to the name.</summary>
     Rename,
 }
 
 /// <summary>
-/// Disposição de parent/clone para a saída de DAT do catálogo.
+/// Parent/clone layout for the catalog's DAT output.
 /// </summary>
 public enum DatCloneRelations
 {
-    /// <summary>Relações desconhecidas.</summary>
+    /// <summary>Unknown relations.</summary>
     Unknown,
 
-    /// <summary>Sem DAT de origem.</summary>
+    /// <summary>No source DAT.</summary>
     NoDat,
 
-    /// <summary>Sem relações parent/clone; jogos independentes.</summary>
+    /// <summary>No parent/clone relations; standalone games.</summary>
     None,
 
-    /// <summary>Relações parent/clone presentes.</summary>
+    /// <summary>Parent/clone relations present.</summary>
     Present
 }

@@ -1,7 +1,7 @@
 namespace RomSieve.Core.Models;
 
 /// <summary>
-/// Formato de saída do DAT exportado.
+/// Output format of the exported DAT.
 /// </summary>
 public enum DatExportFormat
 {

@@ -1,7 +1,7 @@
 namespace RomSieve.Core.Models;
 
 /// <summary>
-/// Status de qualidade de dump de uma entrada <c>rom</c> em arquivos DAT.
+/// Dump quality status of a <c>rom</c> entry in DAT files.
 /// </summary>
 public enum DatRomStatus
 {
@@ -11,6 +11,6 @@ public enum DatRomStatus
     Good,
     BadDump,
     NoDump,
-    /// <summary>Dump verificado como correto.</summary>
+    /// <summary>Dump verified as correct.</summary>
     Verified
 }

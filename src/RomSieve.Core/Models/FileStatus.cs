@@ -8,7 +8,7 @@ public enum FileStatus
     Valid,
     Excluded,
     Unmatched,
-    /// <summary>Cópia duplicada de um arquivo já existente.</summary>
+    /// <summary>Duplicate copy of a file that already exists.</summary>
     Duplicate,
     Error
 }

@@ -3,7 +3,7 @@ namespace RomSieve.Core.Models;
 public sealed class ProcessStats
 {
     // ====================================================================
-    // FASE 1: ESCANEO
+    // PHASE 1: SCAN
     // ====================================================================
     public int TotalScanned { get; set; }
 
@@ -28,7 +28,7 @@ public sealed class ProcessStats
     public int NotIsolatedCount { get; set; }
     public long NotIsolatedBytes { get; set; }
 
-    // Propiedades calculadas para la UI
+    // Derived properties for the UI
     public int IsolatedUnmatchedCount => UnmatchedCount - NotIsolatedCount;
     /// <summary>
     /// Bytes written out: valid plus unmatched, minus the unmatched bytes that stay in place, e.g.
@@ -36,14 +36,14 @@ public sealed class ProcessStats
     /// </summary>
     public long OutputBytes => ValidBytes + UnmatchedBytes - NotIsolatedBytes;
 
-    public int NotSelectedCount { get; set; } // Descartados por filtros de usuario (CHD, Lang, etc.)
+    public int NotSelectedCount { get; set; } // Dropped by user filters (CHD, language, etc.)
     public long NotSelectedBytes { get; set; }
 
 
     // ====================================================================
-    // FASE 2: ACCIONES Y TRASLADO
+    // PHASE 2: ACTIONS AND TRANSFER
     // ====================================================================
-    public int DuplicateCount { get; set; } // Gemelos exactos cross-folder
+    public int DuplicateCount { get; set; } // Exact twins across folders
     /// <summary>
     /// Kept apart from DuplicateCount: these files already sit at their destination rather than
     /// being twins in another folder.
@@ -51,13 +51,13 @@ public sealed class ProcessStats
     public int AlreadyInDestinationCount { get; set; }
     public int ErrorCount { get; set; }
 
-    // Métricas de progreso de ejecución
+    // Run progress metrics
     public int ProcessedCount { get; set; }
     public long ProcessedBytes { get; set; }
 
 
     // ====================================================================
-    // FASE 3: AUDITORÍA DAT (Completado al final)
+    // PHASE 3: DAT AUDIT (filled in at the end)
     // ====================================================================
     public int DatTotalRoms { get; set; }
     public int DatMatchedCount { get; set; }
@@ -72,7 +72,7 @@ public sealed class ProcessStats
 
 
 // ==============================================================================
-// COMUNICACIÓN ASÍNCRONA (Eventos hacia la UI)
+// ASYNCHRONOUS COMMUNICATION (events to the UI)
 // ==============================================================================
 
 public sealed record SortProgress(
@@ -94,27 +94,27 @@ public sealed record LogMessage(
 
 
 // ==============================================================================
-// RETORNOS DE LOS CASOS DE USO
+// RESULTS OF THE USE CASES
 // ==============================================================================
 
 /// <summary>
-/// Resultado devuelto por el Orquestador de Sorteo.
-/// Contiene las estadísticas y todos los informes que necesita la UI.
+/// Result returned by the sort orchestrator.
+/// Holds the statistics and every report the UI needs.
 /// </summary>
 public sealed record SortExecutionResult(
     ProcessStats Stats,
     IReadOnlyList<ProcessItem> Items,
     IReadOnlyList<DatRomEntry> MissingRoms,
-    DatCatalog? DatCatalog, // Almacena el DAT completo para abrir el visor de Regiones y Wanteds
-    string? JournalPath = null, // Ruta a la memoria guardada en la Fase 2
-    LocalizedMessage? StopReason = null // Motivo real de la parada (no-DAT o DAT) si el usuario canceló
+    DatCatalog? DatCatalog, // The whole DAT, for the exports that need it
+    string? JournalPath = null, // Path of the journal written in phase 2
+    LocalizedMessage? StopReason = null // Real reason for the stop (no DAT or DAT) if the user cancelled
 )
 {
     /// <summary>The quarantine folder a purge filled, null when the run purged nothing.</summary>
     public QuarantineInfo? Quarantine { get; init; }
 }
 
-/// <summary>Resultado del motor de selección puro: candidatos y catálogo filtrado (sin efectos de disco).</summary>
+/// <summary>Result of the pure selection engine: candidates and filtered catalog (no disk effects).</summary>
 public sealed record CatalogSelectionResult(
     DatCatalog Catalog,
     IReadOnlyList<ProcessItem> Items,
@@ -125,17 +125,17 @@ public sealed record CatalogSelectionResult(
     /// Counts candidates before deduplication, so it is never below KeptCount for the same
     /// selection.
     /// </summary>
-    public int CandidateCount => Items.Count; // ROMs que pasan isolate→scope→derived→priority+CHD
+    public int CandidateCount => Items.Count; // ROMs that pass isolate→scope→derived→priority+CHD
     /// <summary>
     /// Counts games in the filtered catalog after exact dedup and region/revision choice, not
     /// individual ROM files.
     /// </summary>
-    public int KeptCount => FilteredDat.Games.Count; // Tras dedup exacto + región/revisión
+    public int KeptCount => FilteredDat.Games.Count; // After exact dedup + region/revision
 }
 
 
 // ==============================================================================
-// CUARENTENA (Políticas de Retención)
+// QUARANTINE (retention policies)
 // ==============================================================================
 
 public sealed record QuarantineInfo(
@@ -145,7 +145,7 @@ public sealed record QuarantineInfo(
     long TotalBytes
 );
 
-/// <param name="Errors">Resúmenes por archivo ya localizados ("No se pudo borrar…: motivo").</param>
+/// <param name="Errors">Per-file summaries, already localized ("Could not delete…: reason").</param>
 public sealed record QuarantineEmptyResult(
     long DeletedFiles,
     long DeletedBytes,

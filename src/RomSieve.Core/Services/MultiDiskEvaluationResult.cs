@@ -3,7 +3,7 @@ using RomSieve.Core.Models;
 namespace RomSieve.Core.Services;
 
 /// <summary>
-/// Resultado combinado de la evaluación multidisco: totales por release y discos CLEAN prestados.
+/// Combined result of the multi-disc evaluation: totals per release and borrowed CLEAN discs.
 /// </summary>
 public sealed record MultiDiskEvaluationResult(
     IReadOnlyDictionary<string, int> ReleaseTotals,
