@@ -24,7 +24,7 @@ public sealed class ProcessItem
 	/// <summary>Crc32.</summary>
 	public string Crc32 { get; set; } = string.Empty;
 
-	/// <summary>ParsedName.</summary>
+	/// <summary>The parsed name.</summary>
 	public required ParsedRomName Parsed { get; set; }
 
 	/// <summary>True when the set has more than one media member.</summary>

@@ -1,7 +1,7 @@
 namespace RomSieve.Core.Models;
 
 /// <summary>
-/// A single file discovered during scanning (DDD: Entity — path + size + optional archive pseudo-path).
+/// A single file discovered during scanning: path, size and an optional archive pseudo-path.
 ///
 /// If <see cref="ArchivePath"/> is provided, this entry is a member INSIDE an archive
 /// (e.g. rom.bin inside file.zip). <see cref="SourcePath"/> points to the real file

@@ -75,7 +75,7 @@ public sealed class SortConfig
     /// <summary>
     /// The output layout pattern.
     /// </summary>
-    public string Pattern { get; set; } = "{publisher}/{year}/{title}/";
+    public string Pattern { get; set; } = SortSettings.DefaultPattern;
 
     /// <summary>
     /// Whether to restore leading articles in game titles (e.g., "Amazing World, The" -> "The Amazing World").

@@ -221,4 +221,4 @@ public sealed class SortSettings
     /// <summary>
     /// Hashing parallelism preset options (0 = Auto).
     /// </summary>
-    public static IReadOnlyList<int> HashingParallelismValues { get; } = [1, 2, 4, 8, 0];}
+    public static IReadOnlyList<int> HashingParallelismValues { get; } = [1, 2, 4, 8, SortConfig.AutoHashingParallelism];}
