@@ -1,62 +1,115 @@
+using System.IO.Compression;
+
 namespace RomSieve.Zlib;
 
-internal static class ZlibConstants
+/// <summary>
+/// A zlib-style step-by-step compressor over the framework's ZLibStream: each Deflate call takes
+/// input from InputBuffer and hands compressed bytes out into OutputBuffer as room allows.
+/// </summary>
+internal sealed class ZlibCodec
 {
-    public const int WindowBitsMax = 15;
-    /// <summary>
-    /// Window bits of 15 give a 2^15 = 32768-byte history window, the largest zlib allows.
-    /// </summary>
-    public const int WindowBitsDefault = 15;
-    public const int Z_OK = 0;
-    /// <summary>
-    /// Status codes follow zlib: zero is success, 1 means the stream ended, and negatives are
-    /// errors.
-    /// </summary>
-    public const int Z_STREAM_END = 1;
-    public const int Z_NEED_DICT = 2;
-    public const int Z_STREAM_ERROR = -2;
-    public const int Z_DATA_ERROR = -3;
-    public const int Z_BUF_ERROR = -5;
-    public const int WorkingBufferSizeDefault = 16384;
-    public const int WorkingBufferSizeMin = 1024;
-}
+    // ZLibStream writes its output here; bytes from _sent on are still to be handed out.
+    private readonly MemoryStream _pending = new();
+    private int _sent;
+    private ZLibStream? _zlib;
+    private bool _ended;
+    private bool _tookInput;
 
-internal enum FlushType
-{
-    None,
-    Partial,
-    Sync,
-    Full,
-    /// <summary>
-    /// Only Finish ends the Deflate data and writes the trailer.
-    /// </summary>
-    Finish
-}
+    /// <summary>Text of the last error, if any.</summary>
+    public string? Message { get; private set; }
 
-internal enum CompressionLevel
-{
-    /// <summary>
-    /// Aliases share values, so None equals Level0 and BestCompression equals Level9.
-    /// </summary>
-    None = 0,
-    Level0 = 0,
-    BestSpeed = 1,
-    Level1 = 1,
-    Level2 = 2,
-    Level3 = 3,
-    Level4 = 4,
-    Level5 = 5,
-    Default = 6,
-    Level6 = 6,
-    Level7 = 7,
-    Level8 = 8,
-    BestCompression = 9,
-    Level9 = 9
-}
+    /// <summary>The array compressed bytes are written into, from NextOut.</summary>
+    public byte[] OutputBuffer { private get; set; } = [];
 
-internal enum CompressionStrategy
-{
-    Default = 0,
-    Filtered = 1,
-    HuffmanOnly = 2
+    /// <summary>The array input is read from, from NextIn.</summary>
+    public byte[] InputBuffer { private get; set; } = [];
+
+    /// <summary>Index of the next input byte.</summary>
+    public int NextIn { private get; set; }
+
+    /// <summary>Input bytes not yet taken.</summary>
+    public int AvailableBytesIn { get; set; }
+
+    /// <summary>Index the next output byte goes to.</summary>
+    public int NextOut { private get; set; }
+
+    /// <summary>Room left in OutputBuffer.</summary>
+    public int AvailableBytesOut { get; set; }
+
+    /// <summary>Starts a zlib stream at the given level (0-9); only the 15-bit window is supported.</summary>
+    public int InitializeDeflate(CompressionLevel level, int windowBits)
+    {
+        if (windowBits != ZlibConstants.WindowBitsMax)
+            return Fail("Only a window of 15 bits is supported.");
+        var options = new ZLibCompressionOptions { CompressionLevel = (int)level };
+        _zlib = new ZLibStream(_pending, options, leaveOpen: true);
+        return ZlibConstants.Z_OK;
+    }
+
+    /// <summary>
+    /// Takes input and hands out output until the input is taken or the output is full.
+    /// Finish ends the stream; Z_STREAM_END comes once all of it, trailer included, was handed out.
+    /// Other flush types act like None.
+    /// </summary>
+    public int Deflate(FlushType flush)
+    {
+        if (_zlib is null || (_ended && AvailableBytesIn > 0))
+            return Fail("The compressor is not initialized or has already ended.");
+        while (true)
+        {
+            Drain();
+            if (AvailableBytesOut == 0)
+                return ZlibConstants.Z_OK;
+            if (AvailableBytesIn > 0)
+            {
+                // Input is fed in slices so that pending output stays small.
+                int n = Math.Min(AvailableBytesIn, ZlibConstants.WorkingBufferSizeDefault);
+                _zlib.Write(InputBuffer, NextIn, n);
+                NextIn += n;
+                _tookInput = true;
+                AvailableBytesIn -= n;
+            }
+            else if (flush == FlushType.Finish && !_ended)
+            {
+                _zlib.Dispose(); // writes the final block and the Adler-32 trailer
+                // ZLibStream writes nothing for empty input: the header, an empty final block and
+                // the Adler-32 of nothing are written here (the header's level field is informative).
+                if (!_tookInput)
+                    _pending.Write([0x78, 0xDA, 0x03, 0x00, 0x00, 0x00, 0x00, 0x01]);
+                _ended = true;
+            }
+            else
+                return _ended ? ZlibConstants.Z_STREAM_END : ZlibConstants.Z_OK;
+        }
+    }
+
+    /// <summary>Releases the compressor.</summary>
+    public int EndDeflate()
+    {
+        _zlib?.Dispose();
+        _ended = true;
+        _pending.SetLength(0);
+        _sent = 0;
+        return ZlibConstants.Z_OK;
+    }
+
+    private void Drain()
+    {
+        int n = (int)Math.Min(AvailableBytesOut, _pending.Length - _sent);
+        Buffer.BlockCopy(_pending.GetBuffer(), _sent, OutputBuffer, NextOut, n);
+        _sent += n;
+        NextOut += n;
+        AvailableBytesOut -= n;
+        if (_sent == _pending.Length)
+        {
+            _pending.SetLength(0);
+            _sent = 0;
+        }
+    }
+
+    private int Fail(string message)
+    {
+        Message = message;
+        return ZlibConstants.Z_STREAM_ERROR;
+    }
 }

@@ -11,8 +11,8 @@ public interface IReleaseScoringService
         ParsedRomName parsed,
         IReadOnlyList<string> priorityLangs,
         int? rank);
-    HashSet<string> GetEffectiveCountries(ParsedRomName item);
-    HashSet<string> GetEffectiveLanguages(ParsedRomName item);
+    HashSet<string> GetEffectiveCountries(ParsedRomName parsed);
+    HashSet<string> GetEffectiveLanguages(ParsedRomName parsed);
     int[] ParseVersionTuple(string versionStr);
     int[] ParseRevisionTuple(ParsedRomName parsed);
     (int Year, int Month, int Day) ParseDateTuple(string dateStr);
@@ -34,9 +34,9 @@ public interface IReleaseScoringService
     /// Both rank lookups return a nullable int, so callers must handle a missing rank.
     /// </summary>
     int? GetCountryPriorityRank(
-        ParsedRomName item,
+        ParsedRomName parsed,
         IReadOnlyList<string> priorityCountries);
     int? GetLanguagePriorityRank(
-        ParsedRomName item,
+        ParsedRomName parsed,
         IReadOnlyList<string> priorityLangs);
 }

@@ -44,15 +44,15 @@ public sealed partial class ReleaseScoringService : IReleaseScoringService
     }
 
     /// <summary>The country codes, normalised ("UK" becomes "GB").</summary>
-    public HashSet<string> GetEffectiveCountries(ParsedRomName item) =>
-        new(item.Countries.Select(SortSettings.NormalizeCountryCode).Where(c => c.Length > 0), StringComparer.OrdinalIgnoreCase);
+    public HashSet<string> GetEffectiveCountries(ParsedRomName parsed) =>
+        new(parsed.Countries.Select(SortSettings.NormalizeCountryCode).Where(c => c.Length > 0), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The languages as given, else those spoken in the release's countries.</summary>
-    public HashSet<string> GetEffectiveLanguages(ParsedRomName item)
+    public HashSet<string> GetEffectiveLanguages(ParsedRomName parsed)
     {
-        var langs = item.Languages.Count > 0
-            ? item.Languages.Select(l => l.Trim().ToLowerInvariant())
-            : GetEffectiveCountries(item).Select(c => CountryLanguage.GetValueOrDefault(c) ?? string.Empty);
+        var langs = parsed.Languages.Count > 0
+            ? parsed.Languages.Select(l => l.Trim().ToLowerInvariant())
+            : GetEffectiveCountries(parsed).Select(c => CountryLanguage.GetValueOrDefault(c) ?? string.Empty);
         return new(langs.Where(l => l.Length > 0), StringComparer.OrdinalIgnoreCase);
     }
 
@@ -149,12 +149,12 @@ public sealed partial class ReleaseScoringService : IReleaseScoringService
         }.Count(flag => flag);
 
     /// <summary>Index in the list of the first priority country the release has, null when none.</summary>
-    public int? GetCountryPriorityRank(ParsedRomName item, IReadOnlyList<string> priorityCountries) =>
-        Rank(GetEffectiveCountries(item), priorityCountries);
+    public int? GetCountryPriorityRank(ParsedRomName parsed, IReadOnlyList<string> priorityCountries) =>
+        Rank(GetEffectiveCountries(parsed), priorityCountries);
 
     /// <summary>Index in the list of the first priority language the release has, null when none.</summary>
-    public int? GetLanguagePriorityRank(ParsedRomName item, IReadOnlyList<string> priorityLangs) =>
-        Rank(GetEffectiveLanguages(item), priorityLangs);
+    public int? GetLanguagePriorityRank(ParsedRomName parsed, IReadOnlyList<string> priorityLangs) =>
+        Rank(GetEffectiveLanguages(parsed), priorityLangs);
 
     private static int? Rank(HashSet<string> codes, IReadOnlyList<string> priority)
     {

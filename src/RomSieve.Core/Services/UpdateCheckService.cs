@@ -74,8 +74,7 @@ public sealed class UpdateCheckService(
                 dto.Prerelease);
             // The cleaned tag is compared with the current version; anything not newer, including
             // an equal version, is reported as up to date.
-            var available = SemanticVersion.IsNewer(update.Version, current);
-            return available
+            return SemanticVersion.IsNewer(update.Version, current)
                 ? UpdateCheckResult.Available(current, update)
                 : UpdateCheckResult.UpToDate(current, update);
         }
