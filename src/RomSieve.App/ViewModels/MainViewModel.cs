@@ -164,14 +164,14 @@ public sealed partial class MainViewModel : ViewModelBase
     /// <summary>Simple mode hides each step's advanced options.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsAdvancedShown))]
-    private bool _isSimpMode;
+    private bool _isSimpleMode;
 
     /// <summary>Whether every log line is also written to <see cref="SessionLogPath"/>.</summary>
     [ObservableProperty]
     private bool _keepSessionLog;
 
     /// <summary>Advanced options are shown outside simple mode.</summary>
-    public bool IsAdvancedShown => !IsSimpMode;
+    public bool IsAdvancedShown => !IsSimpleMode;
 
     /// <summary>The UI language; a switch re-renders every text, the log included.</summary>
     public string Language
@@ -248,7 +248,7 @@ public sealed partial class MainViewModel : ViewModelBase
     public void LoadDatFilePath(string path) => Directories.DatFile = path;
 
     [RelayCommand]
-    private void ToggleSimpMode() => IsSimpMode = !IsSimpMode;
+    private void ToggleSimpleMode() => IsSimpleMode = !IsSimpleMode;
 
     /// <summary>Shows the current step's help text.</summary>
     [RelayCommand]
@@ -270,7 +270,7 @@ public sealed partial class MainViewModel : ViewModelBase
         data[UiLanguageKey] = Localization.Language;
         data[WindowWidthKey] = WindowWidth;
         data[WindowHeightKey] = WindowHeight;
-        data[SimpleModeKey] = IsSimpMode;
+        data[SimpleModeKey] = IsSimpleMode;
         data[SessionLogKey] = KeepSessionLog;
         Updates.WriteTo(data);
         Directories.WriteTo(data);
@@ -302,7 +302,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
         if (ConfigDictionaryReader.TryGetBool(data, SimpleModeKey, out var simple))
         {
-            IsSimpMode = simple;
+            IsSimpleMode = simple;
         }
 
         if (ConfigDictionaryReader.TryGetBool(data, SessionLogKey, out var sessionLog))

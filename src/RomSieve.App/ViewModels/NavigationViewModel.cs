@@ -26,12 +26,12 @@ public sealed partial class NavigationViewModel : ViewModelBase
 
     /// <summary>Tone of the indicator (fills <c>Step*IndicatorBrush</c>).</summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSub1), nameof(IsSub2), nameof(IsSub3))]
-    private StepIndicatorTone _hasValidityModel;
+    [NotifyPropertyChangedFor(nameof(IsIndicatorOnStep1), nameof(IsIndicatorOnStep2), nameof(IsIndicatorOnStep3))]
+    private StepIndicatorTone _indicatorTone;
 
     /// <summary>The step the indicator stands on, or null.</summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSub1), nameof(IsSub2), nameof(IsSub3))]
+    [NotifyPropertyChangedFor(nameof(IsIndicatorOnStep1), nameof(IsIndicatorOnStep2), nameof(IsIndicatorOnStep3))]
     private string? _indicatorStep;
 
     /// <summary>What the indicator says.</summary>
@@ -53,13 +53,13 @@ public sealed partial class NavigationViewModel : ViewModelBase
     public bool HasSub3 => IsStep3 && SubWorkDir.Length > 0;
 
     /// <summary>Step 1 carries the indicator.</summary>
-    public bool IsSub1 => IsIndicatorOn(StepNames.Step1);
+    public bool IsIndicatorOnStep1 => IsIndicatorOn(StepNames.Step1);
     /// <summary>Step 2 carries the indicator.</summary>
-    public bool IsSub2 => IsIndicatorOn(StepNames.Step2);
+    public bool IsIndicatorOnStep2 => IsIndicatorOn(StepNames.Step2);
     /// <summary>Step 3 carries the indicator.</summary>
-    public bool IsSub3 => IsIndicatorOn(StepNames.Step3);
+    public bool IsIndicatorOnStep3 => IsIndicatorOn(StepNames.Step3);
 
-    private bool IsIndicatorOn(string step) => IndicatorStep == step && HasValidityModel != StepIndicatorTone.None;
+    private bool IsIndicatorOn(string step) => IndicatorStep == step && IndicatorTone != StepIndicatorTone.None;
 
     [RelayCommand]
     private void SelectStep(string? step)
@@ -86,7 +86,7 @@ public sealed partial class NavigationViewModel : ViewModelBase
             : _owner.Execution.IsRunning && !IsStep3 ? (StepNames.Step3, StepIndicatorTone.Info, "nav.indicator_running")
             : ((string?)null, StepIndicatorTone.None, (string?)null);
         IndicatorStep = step;
-        HasValidityModel = tone;
+        IndicatorTone = tone;
         IndicatorText = key is null ? string.Empty : _owner.Localization.Tr(key);
     }
 }

@@ -25,7 +25,7 @@ public sealed class MainViewModelTests : IDisposable
         first.Language = "fr";
         first.WindowWidth = 1111;
         first.WindowHeight = 777;
-        first.IsSimpMode = true;
+        first.IsSimpleMode = true;
         first.Updates.CheckOnStartup = false;
         first.Directories.SourceDir = _dir;
         first.LoadDatFilePath(Path.Combine(_dir, "set.dat"));
@@ -35,7 +35,7 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Equal(UiTheme.Dark, second.UiTheme);
         Assert.Equal("fr", second.Language);
         Assert.Equal((1111, 777), (second.WindowWidth, second.WindowHeight));
-        Assert.True(second.IsSimpMode);
+        Assert.True(second.IsSimpleMode);
         Assert.False(second.Updates.CheckOnStartup);
         Assert.Equal(_dir, second.Directories.SourceDir);
         Assert.Equal(Path.Combine(_dir, "set.dat"), second.Settings.DatFile);
@@ -70,16 +70,16 @@ public sealed class MainViewModelTests : IDisposable
     {
         var vm = Create();
         vm.Directories.SourceDir = Path.Combine(_dir, "missing");
-        Assert.Equal((StepNames.Step1, StepIndicatorTone.Warning), (vm.Navigation.IndicatorStep, vm.Navigation.HasValidityModel));
-        Assert.True(vm.Navigation.IsSub1);
+        Assert.Equal((StepNames.Step1, StepIndicatorTone.Warning), (vm.Navigation.IndicatorStep, vm.Navigation.IndicatorTone));
+        Assert.True(vm.Navigation.IsIndicatorOnStep1);
 
         vm.Directories.SourceDir = _dir;
         vm.Directories.DestinationDir = string.Empty;
-        Assert.Equal(StepIndicatorTone.Info, vm.Navigation.HasValidityModel);
+        Assert.Equal(StepIndicatorTone.Info, vm.Navigation.IndicatorTone);
 
         vm.Directories.DestinationDir = Path.Combine(_dir, "out");
-        Assert.Equal(StepIndicatorTone.None, vm.Navigation.HasValidityModel);
-        Assert.False(vm.Navigation.IsSub1);
+        Assert.Equal(StepIndicatorTone.None, vm.Navigation.IndicatorTone);
+        Assert.False(vm.Navigation.IsIndicatorOnStep1);
         Assert.Equal(Path.GetFileName(_dir), vm.Navigation.SubWorkDir);
     }
 
