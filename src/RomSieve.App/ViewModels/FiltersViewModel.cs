@@ -426,8 +426,8 @@ public sealed class FiltersViewModel : ViewModelBase
         "filters.tooltip_no_effect_mame_category", "filters.tooltip_no_effect_softlist_category");
 
     /// <summary>
-    /// Every case falls back to the MAME text except the software-list case; presumably the view
-    /// shows this only when dump quality does not apply.
+    /// Every case falls back to the MAME text except the software-list case; the view shows this
+    /// only while dump quality does not apply.
     /// </summary>
     public string DumpsNoEffectText => ShownText(
         "filters.dumps_no_effect_mame",

@@ -52,7 +52,7 @@ public sealed partial class LogViewModel : ViewModelBase
 
 	/// <summary>
 	/// Appends a drained UI batch in a single collection change, so the virtualised log list does one
-	/// replace/reset instead of one notification per entry — progress traffic no longer repaints the log.
+	/// replace/reset instead of one notification per entry.
 	/// </summary>
 	public void AppendBatch(IReadOnlyList<LogMessage> batch)
 	{
@@ -73,8 +73,7 @@ public sealed partial class LogViewModel : ViewModelBase
 		}
 
 		// Only the newest MaxEntries can ever stay on screen: a bigger batch clears the collection and
-		// keeps its tail — the same end state the per-entry trim loop reached, without building throwaway
-		// entries for lines that are already gone.
+		// keeps its tail, building no entries for lines that are already gone.
 		IEnumerable<LogMessage> survivors = batch;
 		if (batch.Count >= MaxEntries)
 		{

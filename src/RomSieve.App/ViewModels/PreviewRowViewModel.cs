@@ -91,8 +91,8 @@ public abstract partial class PreviewRowViewModel : ViewModelBase
     /// </summary>
     [ObservableProperty] private bool _isSortChecked;
     /// <summary>
-    /// Only the state pair and the tooltip string are stored here; no shown code stops
-    /// IsSortChecked from being true while CanBeSortChecked is false.
+    /// Only the state pair and the tooltip string are stored here; the rows that fill them keep
+    /// IsSortChecked false while CanBeSortChecked is false.
     /// </summary>
     [ObservableProperty] private bool _canBeSortChecked;
     /// <summary>
@@ -111,6 +111,6 @@ public abstract partial class PreviewRowViewModel : ViewModelBase
     /// </summary>
     [ObservableProperty] private string _countText = string.Empty;
 
-    /// <summary>Action surfaced through the row's context menu; none by default.</summary>
+    /// <summary>Expands or collapses a group header row; none on file rows.</summary>
     public virtual ICommand? ToggleCommand => null;
 }

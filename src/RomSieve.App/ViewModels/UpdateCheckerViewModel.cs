@@ -303,8 +303,7 @@ public sealed partial class UpdateCheckerViewModel : ViewModelBase
     /// </summary>
     public void TriggerStartupCheck()
     {
-        var now = DateTimeOffset.UtcNow;
-        if (ShouldCheckAtStartup(now))
+        if (ShouldCheckAtStartup(DateTimeOffset.UtcNow))
         {
             // The task is discarded, but RunStartupCheckAsync catches every exception, so it never
             // faults.
