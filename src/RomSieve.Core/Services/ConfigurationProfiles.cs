@@ -1,9 +1,8 @@
 namespace RomSieve.Core.Services;
 
 /// <summary>
-/// Naming and location rules for named configuration profiles, kept pure (and separate from the resolver service) so they are
-/// unit-testable. A profile is an ordinary RomSieve config file — the same schema as <c>config.json</c> — so the existing
-/// loaders, validators and migrations apply to it unchanged.
+/// Naming and location rules for named configuration profiles. A profile is an ordinary RomSieve config file — the same
+/// schema as <c>config.json</c> — so the config loader and migrations apply to it unchanged.
 /// </summary>
 public static class ConfigurationProfiles
 {

@@ -33,10 +33,10 @@ public sealed class CrcCacheService : ICrcCacheService
     public CrcCacheService(string? cachePath = null)
     {
         CachePath = string.IsNullOrEmpty(cachePath) ? GetDefaultCrcCachePath() : cachePath;
-        // The header-extraction cache lives in the same folder, alongside crc_cache.json.
+        // The header cache (zip directories, CHD headers, damaged-member checks) lives beside crc_cache.json.
         _headers = new HeaderCacheService(Path.Combine(
             Path.GetDirectoryName(Path.GetFullPath(CachePath)) ?? string.Empty,
-            "header_cache.json"));
+            HeaderCacheService.FileName));
         // Loading here means lookups work before any LoadAsync call.
         LoadSynchronously();
     }

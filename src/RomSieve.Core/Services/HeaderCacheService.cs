@@ -61,8 +61,7 @@ public sealed class HeaderCacheService : IHeaderCache
         var stamp = GetStamp(key);
         if (stamp.HasValue)
         {
-            var fileStamp = stamp.Value;
-            if (_archives.TryGetValue(key, out var cached) && cached.Stamp == fileStamp)
+            if (_archives.TryGetValue(key, out var cached) && cached.Stamp == stamp.Value)
             {
                 // Rebuilt with the caller's path, not the normalized key, so results match what an
                 // uncached call would return.
@@ -95,8 +94,7 @@ public sealed class HeaderCacheService : IHeaderCache
         var stamp = GetStamp(key);
         if (stamp.HasValue)
         {
-            var fileStamp = stamp.Value;
-            if (_chds.TryGetValue(key, out var cached) && cached.Stamp == fileStamp)
+            if (_chds.TryGetValue(key, out var cached) && cached.Stamp == stamp.Value)
             {
                 return cached.Info;
             }
@@ -105,8 +103,7 @@ public sealed class HeaderCacheService : IHeaderCache
         var info = checksumService.ReadChdInfo(path);
         if (stamp.HasValue && info is not null)
         {
-            var fileStamp = stamp.Value;
-            _chds[key] = new ChdEntry(fileStamp, info);
+            _chds[key] = new ChdEntry(stamp.Value, info);
             _dirty = true;
         }
 
@@ -114,7 +111,7 @@ public sealed class HeaderCacheService : IHeaderCache
     }
 
     /// <summary>
-    /// Cached <c>about=</c> verification result, keyed by archive path and mtime/size.
+    /// Cached damaged-member check, keyed by archive path and mtime/size.
     /// </summary>
     public IReadOnlyList<DamagedArchiveMember> FindDamagedMembers(string archivePath, IChecksumService checksumService, CancellationToken cancellationToken = default)
     {
@@ -123,8 +120,7 @@ public sealed class HeaderCacheService : IHeaderCache
         var stamp = GetStamp(key);
         if (stamp.HasValue)
         {
-            var fileStamp = stamp.Value;
-            if (_verifications.TryGetValue(key, out var cached) && cached.Stamp == fileStamp)
+            if (_verifications.TryGetValue(key, out var cached) && cached.Stamp == stamp.Value)
             {
                 // Hands out the stored list itself, so every caller sees the same instance.
                 return cached.Damaged;
@@ -136,8 +132,7 @@ public sealed class HeaderCacheService : IHeaderCache
         // re-verified until its stamp changes.
         if (stamp.HasValue)
         {
-            var fileStamp = stamp.Value;
-            _verifications[key] = new VerificationEntry(fileStamp, damaged);
+            _verifications[key] = new VerificationEntry(stamp.Value, damaged);
             _dirty = true;
         }
 
@@ -469,6 +464,6 @@ public sealed class HeaderCacheService : IHeaderCache
 
     private sealed record ChdEntry(FileStamp Stamp, ChdInfo Info);
 
-    /// <summary>Cached <c>about=</c> verification result.</summary>
+    /// <summary>Cached damaged-member check.</summary>
     private sealed record VerificationEntry(FileStamp Stamp, IReadOnlyList<DamagedArchiveMember> Damaged);
 }
