@@ -189,7 +189,7 @@ public partial class MainWindow : Window
         var editPattern = this.FindControl<TextBox>("EditPattern");
         if (editPattern is not null)
         {
-            // The pattern-model list inserts at the caret, so its position is kept in the view model.
+            // The variable list inserts at the caret, so its position is kept in the view model.
             editPattern.PropertyChanged += (_, e) =>
             {
                 // Only caret moves made while the box is focused are recorded, so programmatic
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
                     ViewModel.Directories.PatternCaretIndex = editPattern.CaretIndex;
                 }
             };
-            // Once the model list closes, typing goes on at the insertion place.
+            // Once the variable list closes, typing goes on at the insertion place.
             if (this.FindControl<DropDownButton>("BtnInsertVariable")?.Flyout is { } insertFlyout)
             {
                 // Posted so the focus is applied after the flyout has finished closing and
@@ -256,7 +256,7 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>Puts the text caret where the pattern said it was, once the model list is gone.</summary>
+    /// <summary>Puts the text caret where the pattern said it was, once the variable list is gone.</summary>
     /// <remarks>
     /// Skipped when no caret position is known or when the pattern box is not enabled.
     /// </remarks>
