@@ -24,15 +24,10 @@ public partial class MainWindow : Window {
             return checkBox;
         }
 
-        public static WrapPanel BuildPriorityWrapPanel() {
+        /// <summary>The items panel of the priority chip lists and the MAME option lists.</summary>
+        public static WrapPanel BuildHorizontalWrapPanel() {
             var panel = new WrapPanel();
             // Template priority outranks style setters, while a local value set later still wins.
-            panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
-            return panel;
-        }
-
-        public static WrapPanel BuildOptionWrapPanel() {
-            var panel = new WrapPanel();
             panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
             return panel;
         }

@@ -228,7 +228,7 @@ public partial class MainWindow : Window
             if (this.FindControl<ItemsControl>(name) is { } list)
             {
                 list.ItemTemplate = chip;
-                list.ItemsPanel = new FuncTemplate<Panel?>(() => MainWindowContentBuilders.BuildPriorityWrapPanel());
+                list.ItemsPanel = new FuncTemplate<Panel?>(() => MainWindowContentBuilders.BuildHorizontalWrapPanel());
             }
         }
 
@@ -238,7 +238,7 @@ public partial class MainWindow : Window
             if (this.FindControl<ItemsControl>(name) is { } list)
             {
                 list.ItemTemplate = option;
-                list.ItemsPanel = new FuncTemplate<Panel?>(() => MainWindowContentBuilders.BuildOptionWrapPanel());
+                list.ItemsPanel = new FuncTemplate<Panel?>(() => MainWindowContentBuilders.BuildHorizontalWrapPanel());
             }
         }
 
